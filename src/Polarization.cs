@@ -1,5 +1,4 @@
 using System;
-using Spinnaker;
 
 namespace SpinnakerNET.GUI
 {
@@ -295,12 +294,12 @@ namespace SpinnakerNET.GUI
                     indexOut += 1;
                 }
                 // A row of cells advances each cursor by 2 × widthFull, which is one source row
-                // when the width is even. Adding the stride skips the cell's second row. An odd
-                // last column or row is never read.
-                indexPol90 += sampleStride;
-                indexPol45 += sampleStride;
-                indexPol135 += sampleStride;
-                indexPolRef += sampleStride;
+                // when the width is even; width % 2 skips an odd last column. Adding the stride
+                // skips the cell's second row. An odd last column or row is never read.
+                indexPol90 += sampleStride + width % 2;
+                indexPol45 += sampleStride + width % 2;
+                indexPol135 += sampleStride + width % 2;
+                indexPolRef += sampleStride + width % 2;
             }
         }
 
@@ -360,17 +359,17 @@ namespace SpinnakerNET.GUI
                 }
 
                 // Each quadrant row is widthFull wide, so this skips the neighbouring quadrant's
-                // half of the output row.
-                indexOutPol90 += widthFull; //Start of next row
-                indexOutPol45 += widthFull;
-                indexOutPol135 += widthFull;
-                indexOutPolRef += widthFull;
+                // half of the output row (and an odd width's unused last column).
+                indexOutPol90 += widthFull + width % 2; //Start of next row
+                indexOutPol45 += widthFull + width % 2;
+                indexOutPol135 += widthFull + width % 2;
+                indexOutPolRef += widthFull + width % 2;
                 // This skips the cell's second source row, the same skip as in the glare
                 // reduction.
-                indexPol90 += sampleStride;
-                indexPol45 += sampleStride;
-                indexPol135 += sampleStride;
-                indexPolRef += sampleStride;
+                indexPol90 += sampleStride + width % 2;
+                indexPol45 += sampleStride + width % 2;
+                indexPol135 += sampleStride + width % 2;
+                indexPolRef += sampleStride + width % 2;
             }
         }
     }

@@ -1,5 +1,4 @@
 using System;
-using Spinnaker;
 using System.Linq;
 using System.Text;
 

@@ -21,7 +21,6 @@ using SpinnakerNET;
 using SpinnakerNET.GenApi;
 using SpinnakerNET.GUI.EventListener;
 using SpinnakerNET.GUI.Forms;
-using SpinnakerNET.Video;
 using System.Runtime.ExceptionServices;
 
 namespace SpinnakerNET.GUI.WPFControls
@@ -734,6 +733,7 @@ namespace SpinnakerNET.GUI.WPFControls
 
         private void _skipNextSingleClickTimer_Tick(object sender, EventArgs e)
         {
+            _skipNextSingleClickTimer.Stop();
             _skipNextSingleClick = false;
         }
 
@@ -755,8 +755,9 @@ namespace SpinnakerNET.GUI.WPFControls
 
         /// <summary>
         /// Fires every 1200 ms on the UI thread. A refresh postponed while the worker was busy only
-        /// runs if a device that asked for it is still missing from the list. Otherwise the request
-        /// is dropped. In both cases this tick skips the streaming poll.
+        /// runs if a device that asked for it is still missing from the list, or if no serial was
+        /// recorded (a removal). Otherwise the request is dropped. In both cases this tick skips the
+        /// streaming poll.
         /// </summary>
         void timer_Tick(object sender, EventArgs e)
         {
@@ -771,7 +772,7 @@ namespace SpinnakerNET.GUI.WPFControls
                     _refreshRequired = false;
 
                     // look for devices requesting refresh, which is due to device arrival event ( from somewhere), here we try to make sure that it was reflected in the list
-                    bool refreshForInvalidCameraObjectRequired = false;
+                    bool refreshForInvalidCameraObjectRequired = _devicesRequestingRefresh.Count == 0;
                     foreach (string serial in _devicesRequestingRefresh)
                     {
                         if (_cameraList.Find(item => item.Serial == serial) == null)
@@ -1033,13 +1034,15 @@ namespace SpinnakerNET.GUI.WPFControls
                 if (CurrentSelectedItem != null)
                 {
                     bool isSelectedStillInList = false;
-                    foreach (DeviceRecord camera in _sortedChildren)
+                    foreach (DeviceRecord camera in _cameraList)
                     {
                         if (camera.Serial != "")
                         {
                             if (camera.Serial == CurrentSelectedItem.Serial)
                             {
                                 isSelectedStillInList = true;
+                                _currentSelectedItem = camera;
+                                camera.IsSelected = true;
                             }
                         }
                     }
@@ -1645,7 +1648,7 @@ namespace SpinnakerNET.GUI.WPFControls
                     if (parentDeviceId.Length > 0)
                     {
                         // link the 3rdparty drivers to existing devices
-                        foreach (DeviceRecord adapter in _adapterList)
+                        foreach (DeviceRecord adapter in adapters)
                         {
                             if (adapter.IsUSBAdapter == false)
                                 continue;
@@ -1689,6 +1692,7 @@ namespace SpinnakerNET.GUI.WPFControls
                         Notice(log, String.Format("Unknown U3V devices \"{0}\" has been detected.", unassignedDevice.device.Name));
                         device.WrongDriver = true;
                         device.IsUSB = true;
+                        device.IsUSBCamera = true;
                         device.DeviceElementObject = unassignedDevice;
                     }
                     // The unknown-devices group is reported as one more adapter so the completed
@@ -1778,7 +1782,7 @@ namespace SpinnakerNET.GUI.WPFControls
             {
                 return;
             }
-            if (record == null)
+            if (record == null || record.CameraObject == null)
             {
                 return;
             }
@@ -2320,6 +2324,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 return;
             }
             if (record == null || !record.IsUSBCamera) return;
+            DeviceDriverControl _devDriverControl = this._devDriverControl; // a refresh during the dialog replaces the field
 
             // After clicking refresh, but before initializing, these items are undefined because PopulateControls is where this is done, and it only
             // gets called when this function is called. This makes us always fail setting the proper device element object.
@@ -2571,8 +2576,9 @@ namespace SpinnakerNET.GUI.WPFControls
             forceIPWorker.DoWork += forceIPWorker_DoWork;
             // The device record, not the adapter, is passed on. The device record has no
             // AdapterInterface, so forceIPWorker_DoWork goes to its camera branch and runs
-            // GevDeviceForceIP.
-            forceIPWorker.RunWorkerAsync(deviceRecord);
+            // GevDeviceForceIP. A device listed only as incompatible has no camera object and is
+            // reached through its adapter's AutoForceIP.
+            forceIPWorker.RunWorkerAsync(deviceRecord.CameraObject != null ? deviceRecord : adapterRecord);
         }
 
         private void systemForceIPWorker_DoWork(object sender, DoWorkEventArgs e)
@@ -2665,7 +2671,7 @@ namespace SpinnakerNET.GUI.WPFControls
                     worker.ReportProgress(30, progressMessage);
 
                     SpinnakerNET.GenApi.ICommand cmd = nodeMap.GetNode<SpinnakerNET.GenApi.ICommand>("AutoForceIP");
-                    if (cmd != null && cmd.IsReadable)
+                    if (cmd != null && cmd.IsWritable)
                     {
                         progressMessage[0] = string.Format("Executing command...");
                         progressMessage[1] = string.Format("Performing Auto Force IP for all cameras on {0}", interfaceName);
@@ -2689,7 +2695,7 @@ namespace SpinnakerNET.GUI.WPFControls
                     worker.ReportProgress(30, progressMessage);
 
                     SpinnakerNET.GenApi.ICommand cmd = nodeMap.GetNode<SpinnakerNET.GenApi.ICommand>("GevDeviceForceIP");
-                    if (cmd != null && cmd.IsReadable)
+                    if (cmd != null && cmd.IsWritable)
                     {
                         progressMessage[0] = string.Format("Executing command...");
                         progressMessage[1] = string.Format("Performing Force IP for camera {0} on {1}", deviceID, interfaceName);
@@ -2720,6 +2726,7 @@ namespace SpinnakerNET.GUI.WPFControls
         void forceIPWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             this.IsEnabled = true;
+            RefreshCameraList();
         }
 
         void forceIPWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)

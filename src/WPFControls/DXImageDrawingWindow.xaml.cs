@@ -549,7 +549,7 @@ namespace SpinnakerNET.GUI.WPFControls
             _saveImageDialog.Filter = string.Format("Bitmap files (*.bmp)|*.bmp|" +
                 "Portable Pixelmap (*.ppm)|*.ppm|" +
                 "Portable Greymap (*.pgm)|*.pgm|" +
-                "JPEG files (*.jpg , *.jpeg)|*.jpg,*.jpeg|" +
+                "JPEG files (*.jpg , *.jpeg)|*.jpg;*.jpeg|" +
                 "Tagged Image File Format (*.tiff)|*.tiff|" +
                 "Portable Network Graphics (*.png)|*.png|" +
                 "Raw format (*.raw)|*.raw|" +
@@ -638,8 +638,10 @@ namespace SpinnakerNET.GUI.WPFControls
         [HandleProcessCorruptedStateExceptions]
         private unsafe void ConvertWorkerDoWork(object sender, DoWorkEventArgs e)
         {
+            // A signal left from the previous run would wake this loop before the capture thread exists.
+            _rawImageReadyEvent.Reset();
             double recentFrameRate = _processedFrameRate.GetElapsedTimeInMilliseconds();
-            while (_keepAlive)
+            while (_keepAlive && !((BackgroundWorker)sender).CancellationPending)
             {
                 // Blocks until the capture thread signals a raw image. A null image, for example
                 // one taken by another path, just goes back to waiting.
@@ -658,7 +660,7 @@ namespace SpinnakerNET.GUI.WPFControls
                     // Acquire polarized image from raw image
                     try
                     {
-                        switch (PolarHandle.PolarizationMethod)
+                        switch (PolarHandle.PolarizationSupport == PolarizationSupport.POLARSUPPORT_NOT_AVAILABLE ? PolarizationMethod.POLAR_OFF : PolarHandle.PolarizationMethod)
                         {
                             case PolarizationMethod.POLAR_DOLP:
                             case PolarizationMethod.POLAR_AOP:
@@ -750,12 +752,14 @@ namespace SpinnakerNET.GUI.WPFControls
                         {
                             case PolarizationSupport.POLARSUPPORT_MONO:
                             case PolarizationSupport.POLARSUPPORT_COLOR: 
-                                PolarHandle.GetPolarizationImage(newImage, convertedImage);
+                                // Polarization makes its own image format, so it is converted into the BGRa8 back buffer.
+                                using (var polarImage = new ManagedImage()) { PolarHandle.GetPolarizationImage(newImage, polarImage); polarImage.Convert(convertedImage, PixelFormatEnums.BGRa8); }
                                 break;
                             default:
                                 newImage.Convert(convertedImage, PixelFormatEnums.BGRa8);
                                 break;
                         }
+                        SetErrorTextMessage(string.Empty);
                     }
                     catch (SpinnakerException se)
                     {
@@ -768,7 +772,7 @@ namespace SpinnakerNET.GUI.WPFControls
                             // Get pixelformat name from display name
                             try
                             {
-                                pixelFormat = _currentRawImage.TLPixelFormat;
+                                pixelFormat = newImage.TLPixelFormat;
                                 foreach (var pixelFormatEntry in _camera.PixelFormat.Entries)
                                 {
                                     if (pixelFormatEntry.Value == (long)pixelFormat)
@@ -848,8 +852,6 @@ namespace SpinnakerNET.GUI.WPFControls
                     _nextRenderedBitmapIndex = (_nextRenderedBitmapIndex + 1) % 2;
 
 
-                    SetErrorTextMessage(string.Empty);
-
                     if (HistogramInSession)
                     {
                         HistogramControl.UpdateCameraImage(_currentRawImage, _currentConvertedImage.bitmap);
@@ -873,7 +875,6 @@ namespace SpinnakerNET.GUI.WPFControls
                 // frames converted faster than they are drawn merge into one redraw and never
                 // queue up.
                 SetImageReadyEvent();
-                SetErrorTextMessage(string.Empty);
             }
         }
 
@@ -889,7 +890,7 @@ namespace SpinnakerNET.GUI.WPFControls
             // frame.
             _imageReadyEvent.Reset();
             double recentFrameRate = _displayedFrameRate.GetElapsedTimeInMilliseconds();
-            while (_keepAlive)
+            while (_keepAlive && !((BackgroundWorker)sender).CancellationPending)
             {
                 // Control drawing FPS while not having impact on underlying buffer FPS
                 if (_limitDisplayedFPS)
@@ -1216,7 +1217,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 {
                     _camera.AcquisitionMode.Value = _tempAcquisitionNodeValue;
                 }
-                Notice(log, string.Format("{0}Snap operation finished. Set acquisition mode back to {1}.", _serialNumber, _tempAcquisitionNodeValue.String));
+                Notice(log, string.Format("{0}Snap operation finished. Set acquisition mode back to {1}.", _serialNumber, _tempAcquisitionNodeValue?.String));
             }
         }
 
@@ -1302,7 +1303,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 log.Error(string.Format("{0}Snap Operation: Problem setting AcquisitionMode to SingleFrame.", _serialNumber), ee);
             }
 
-            Notice(log, string.Format("{0}Snap operation started. Set acquisition mode to {1}.", _serialNumber, _camera.AcquisitionMode.Value.String));
+            Notice(log, string.Format("{0}Snap operation started. Set acquisition mode to {1}.", _serialNumber, _camera.AcquisitionMode?.Value.String));
             // Check if requested to cancel before committing operations:
             if (worker.CancellationPending)
             { return; }
@@ -1355,7 +1356,7 @@ namespace SpinnakerNET.GUI.WPFControls
 
             try
             {
-                switch (PolarHandle.PolarizationMethod)
+                switch (PolarHandle.PolarizationSupport == PolarizationSupport.POLARSUPPORT_NOT_AVAILABLE ? PolarizationMethod.POLAR_OFF : PolarHandle.PolarizationMethod)
                 {
                     case PolarizationMethod.POLAR_DOLP:
                     case PolarizationMethod.POLAR_AOP:
@@ -1388,12 +1389,13 @@ namespace SpinnakerNET.GUI.WPFControls
                 {
                     case PolarizationSupport.POLARSUPPORT_MONO:
                     case PolarizationSupport.POLARSUPPORT_COLOR:
-                        PolarHandle.GetPolarizationImage(_currentRawImage, _currentConvertedImage);
+                        using (var polarImage = new ManagedImage()) { PolarHandle.GetPolarizationImage(_currentRawImage, polarImage); polarImage.Convert(_currentConvertedImage, PixelFormatEnums.BGRa8); }
                         break;
                     default:
                         _currentRawImage.Convert(_currentConvertedImage, PixelFormatEnums.BGRa8);
                         break;
                 }
+                SetErrorTextMessage(string.Empty);
             }
             catch (SpinnakerException se)
             {
@@ -1629,6 +1631,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 StopCapture();
             }
 
+            UnRegisterPixelFormatCallback();
             _camera = camera;
             RegisterPixelFormatCallback();
 
@@ -1917,6 +1920,7 @@ namespace SpinnakerNET.GUI.WPFControls
                                 break;
                             }
                         case 7:
+                        case 8:
                             {
                                 break;
                             }
@@ -1972,7 +1976,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 // Raw to BGRa8 Convert thread
                 if (_convertWorker != null)
                 {
-                    _drawingWorker.Dispose();
+                    _convertWorker.Dispose();
                 }
                 _convertWorker.RunWorkerAsync();
                 rotateTransform.Angle = _rotationAngle;
@@ -2051,6 +2055,7 @@ namespace SpinnakerNET.GUI.WPFControls
                             StopCapture();
                         }
                         );
+                return;
             }
 
             Notice(log, string.Format("{0}End Acquisition.", _serialNumber));
@@ -2078,6 +2083,8 @@ namespace SpinnakerNET.GUI.WPFControls
             if (_convertWorker.IsBusy)
             {
                 _convertWorker.CancelAsync();
+                // The convert worker may be blocked waiting for a raw image; one signal lets it exit.
+                SetRawImageReadyEvent();
             }
 
             #region Save the image even though user clicked on stop button, we don't want to lose the moment.
@@ -2442,7 +2449,7 @@ namespace SpinnakerNET.GUI.WPFControls
         private bool IsReady()
         {
             if (_drawingWorker != null)
-            { return !_drawingWorker.IsBusy; }
+            { return !_drawingWorker.IsBusy && !_convertWorker.IsBusy; }
             else
             { return false; }
         }
@@ -2685,7 +2692,7 @@ namespace SpinnakerNET.GUI.WPFControls
             }
             catch (Exception ex)
             {
-                log.Warn(string.Format("{0}Problem {} loupe tool", _serialNumber, !_enableLoupeTool ? "enabling" : "disabling", ex));
+                log.Warn(string.Format("{0}Problem {1} loupe tool", _serialNumber, !_enableLoupeTool ? "enabling" : "disabling"), ex);
             }
         }
 
@@ -3056,9 +3063,9 @@ namespace SpinnakerNET.GUI.WPFControls
             try
             {
                 // Ensure references are removed upon shutdown
-                _histogramControl.Cleanup();
-                _histogramWindow.Closing -= HistogramWindow_Closing;
-                _recordingWindow.Closing -= RecorderWindow_Closing;
+                _histogramControl?.Cleanup();
+                if (_histogramWindow != null) { _histogramWindow.Closing -= HistogramWindow_Closing; }
+                if (_recordingWindow != null) { _recordingWindow.Closing -= RecorderWindow_Closing; }
                 if (_fpsControl != null)
                 {
                     _fpsControl.Closing -= fpsControl_Closing;
@@ -3146,6 +3153,8 @@ namespace SpinnakerNET.GUI.WPFControls
                     QuarterAOPTitle = "Heatmap (AoP)";
                     FullDOLPTitle = "Full Resolution Heatmap (DoLP)";
                     FullAOPTitle = "Full Resolution Heatmap (AoP)";
+                    m_dp_contextmenu_polarization.IsEnabled = true;
+                    m_dp_contextmenu_polar_stokes_heatmap.IsEnabled = true;
                     m_dp_contextmenu_color_processing.IsEnabled = false;
                 }
                 else if (enumeration.Value.String == "BayerRGPolarized8")
@@ -3155,6 +3164,7 @@ namespace SpinnakerNET.GUI.WPFControls
                     QuarterAOPTitle = "Quarter Resolution AoP";
                     FullDOLPTitle = "Full Resolution DoLP";
                     FullAOPTitle = "Full Resolution AoP";
+                    m_dp_contextmenu_polarization.IsEnabled = true;
                     m_dp_contextmenu_polar_stokes_heatmap.IsEnabled = false;
                     m_dp_contextmenu_color_processing.IsEnabled = true;
                 }
@@ -3172,6 +3182,7 @@ namespace SpinnakerNET.GUI.WPFControls
             if ((_camera != null) && (_nodeMap != null))
             {
                 IEnum enumeration = _nodeMap.GetNode<IEnum>("PixelFormat");
+                _nodeMap = null;
                 if (enumeration == null)
                 {
                     return;
@@ -3200,6 +3211,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 FullDOLPTitle = "Full Resolution Heatmap (DoLP)";
                 FullAOPTitle = "Full Resolution Heatmap (AoP)";
                 m_dp_contextmenu_polarization.IsEnabled = true;
+                m_dp_contextmenu_polar_stokes_heatmap.IsEnabled = true;
                 m_dp_contextmenu_color_processing.IsEnabled = false;
             }
             else if (enumeration.Value.String == "BayerRGPolarized8")
@@ -3935,6 +3947,8 @@ namespace SpinnakerNET.GUI.WPFControls
             _loupeWindowHeight = settings.ImageDrawingWindowPersistentSettings.LoupeHeight;
             _loupeWindowWidth = settings.ImageDrawingWindowPersistentSettings.LoupeWidth;
             _loupeAspectRatio = settings.ImageDrawingWindowPersistentSettings.LoupeZoomRatio;
+            LoupeRectangle.Width = _loupeWindowWidth;
+            LoupeRectangle.Height = _loupeWindowHeight;
             _heatMapLowerColor = settings.ImageDrawingWindowPersistentSettings.HeatmapLowerColor;
             _heatMapUpperColor = settings.ImageDrawingWindowPersistentSettings.HeatmapUpperColor;
             _heatMapLowerROI = settings.ImageDrawingWindowPersistentSettings.HeatmapLowerROI;

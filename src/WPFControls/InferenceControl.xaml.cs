@@ -75,6 +75,7 @@ namespace SpinnakerNET.GUI.WPFControls
             fontFamilyComboBox.SelectedValue = _inferenceFontFamily;
 
             FontSizes = new ObservableCollection<double>() { 8, 9, 10, 11, 12, 14, 16, 18, 20, 22, 24, 26, 28, 36, 48, 72 };
+            NotifyPropertyChanged("FontSizes");
             // A size that is not a preset goes to the front of the list so SelectedValue can match
             // it. For example, 13 becomes the first item.
             if (!FontSizes.Contains(fontSize))
@@ -85,6 +86,7 @@ namespace SpinnakerNET.GUI.WPFControls
             fontSizeComboBox.SelectedValue = _inferenceFontSize;
 
             NamedColors = GetColors();
+            NotifyPropertyChanged("NamedColors");
             _inferenceFontColor = fontColor;
             // Matches by Color value against the named colours, so the incoming brush is cast to
             // SolidColorBrush. With no SelectedValuePath, the selected value is the whole

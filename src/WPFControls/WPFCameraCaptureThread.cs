@@ -366,10 +366,6 @@ namespace SpinnakerNET.GUI.WPFControls
                     }
                     continue;
                 }
-
-                // Reached only when a frame got through without an exception and was not discarded
-                // as incomplete.
-                this._drawingWindow.SetErrorTextMessage(string.Empty);
             }
         }
 

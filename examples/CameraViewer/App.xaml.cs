@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CameraViewer
+{
+    public partial class App : Application
+    {
+    }
+}
