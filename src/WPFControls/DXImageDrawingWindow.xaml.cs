@@ -753,7 +753,11 @@ namespace SpinnakerNET.GUI.WPFControls
                             case PolarizationSupport.POLARSUPPORT_MONO:
                             case PolarizationSupport.POLARSUPPORT_COLOR: 
                                 // Polarization makes its own image format, so it is converted into the BGRa8 back buffer.
-                                using (var polarImage = new ManagedImage()) { PolarHandle.GetPolarizationImage(newImage, polarImage); polarImage.Convert(convertedImage, PixelFormatEnums.BGRa8); }
+                                using (var polarImage = new ManagedImage())
+                                {
+                                    PolarHandle.GetPolarizationImage(newImage, polarImage);
+                                    polarImage.Convert(convertedImage, PixelFormatEnums.BGRa8);
+                                }
                                 break;
                             default:
                                 newImage.Convert(convertedImage, PixelFormatEnums.BGRa8);
@@ -1389,7 +1393,11 @@ namespace SpinnakerNET.GUI.WPFControls
                 {
                     case PolarizationSupport.POLARSUPPORT_MONO:
                     case PolarizationSupport.POLARSUPPORT_COLOR:
-                        using (var polarImage = new ManagedImage()) { PolarHandle.GetPolarizationImage(_currentRawImage, polarImage); polarImage.Convert(_currentConvertedImage, PixelFormatEnums.BGRa8); }
+                        using (var polarImage = new ManagedImage())
+                        {
+                            PolarHandle.GetPolarizationImage(_currentRawImage, polarImage);
+                            polarImage.Convert(_currentConvertedImage, PixelFormatEnums.BGRa8);
+                        }
                         break;
                     default:
                         _currentRawImage.Convert(_currentConvertedImage, PixelFormatEnums.BGRa8);

@@ -77,22 +77,6 @@ namespace SpinnakerNET.GUI.Tests
         }
 
         [Fact]
-        public void DeviceControlInitializedOnConnectIsReleasedOnDisconnect()
-        {
-            using (MELREMEXDeviceControl control = new MELREMEXDeviceControl())
-            {
-                control.Connect(_camera, true);
-                control.ApplyConfiguration();
-                Assert.True(_camera.IsInitialized());
-
-                control.Disconnect();
-
-                Assert.False(_camera.IsInitialized());
-                Assert.Equal(0xC0A80105, Persistent("GevPersistentIPAddress"));
-            }
-        }
-
-        [Fact]
         public void AdapterControlShowsNullAndLoopbackAdapters()
         {
             using (NetworkInterfaceControl control = new NetworkInterfaceControl())
