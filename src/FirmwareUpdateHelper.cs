@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using FirmwareUpdater;
 
 namespace SpinnakerNET.GUI
@@ -45,21 +44,6 @@ namespace SpinnakerNET.GUI
         public void DoFirmwareUpdate()
         {
             string serial = Info != null ? Info.DeviceID : "";
-            string path = Path;
-
-            if (string.IsNullOrEmpty(path) || !File.Exists(path))
-            {
-                Complete(false, serial, String.Format("Firmware file \"{0}\" was not found", path));
-                return;
-            }
-            if (new FileInfo(path).Length == 0)
-            {
-                Complete(false, serial, String.Format("Firmware file \"{0}\" is empty", path));
-                return;
-            }
-
-            OnProgressChanged(serial, "Checking firmware file", 0, 0);
-
             DeviceFirmwareUpdater updater = new DeviceFirmwareUpdater();
             updater.Progress = (action, globalPercent, currentPercent) => OnProgressChanged(serial, action, globalPercent, currentPercent);
             updater.Message = message =>
@@ -72,7 +56,7 @@ namespace SpinnakerNET.GUI
             };
 
             string result;
-            bool success = updater.Update(serial, path, out result);
+            bool success = updater.Update(serial, Path, out result);
             Complete(success, serial, result);
         }
 

@@ -1,6 +1,4 @@
 using System;
-using System.Drawing;
-using System.Windows.Forms;
 using SpinnakerNET.GenApi;
 using SpinnakerNET.GUI.WPFControls;
 
@@ -11,63 +9,16 @@ namespace SpinnakerNET.GUI.Forms
     /// checked configuration to the camera's persistent IP settings. The saved configuration
     /// takes effect the next time the camera starts.
     /// </summary>
-    internal class MELREMEXDeviceControl : UserControl
+    internal class MELREMEXDeviceControl : IPConfigurationControl
     {
         private readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(MELREMEXDeviceControl));
-
-        private readonly IPAddressControl _addressControl;
-        private readonly IPAddressControl _subnetMaskControl;
-        private readonly IPAddressControl _gatewayControl;
-        private readonly Label _statusLabel;
-        private readonly Button _applyButton;
 
         private IManagedCamera _camera;
         private bool _initializedOnConnect;
 
         public MELREMEXDeviceControl()
+            : base(10)
         {
-            _addressControl = new IPAddressControl();
-            _subnetMaskControl = new IPAddressControl();
-            _gatewayControl = new IPAddressControl();
-            _statusLabel = new Label();
-            _applyButton = new Button();
-
-            AddRow("IP Address:", _addressControl, 10);
-            AddRow("Subnet Mask:", _subnetMaskControl, 45);
-            AddRow("Default Gateway:", _gatewayControl, 80);
-
-            _applyButton.Text = "Apply";
-            _applyButton.Location = new Point(250, 120);
-            _applyButton.Size = new Size(75, 23);
-            _applyButton.Enabled = false;
-            _applyButton.Click += (sender, e) => ApplyConfiguration();
-            Controls.Add(_applyButton);
-
-            _statusLabel.Location = new Point(10, 150);
-            _statusLabel.Size = new Size(320, 60);
-            Controls.Add(_statusLabel);
-
-            Size = new Size(340, 215);
-        }
-
-        internal IPAddressControl AddressControl
-        {
-            get { return _addressControl; }
-        }
-
-        internal IPAddressControl SubnetMaskControl
-        {
-            get { return _subnetMaskControl; }
-        }
-
-        internal IPAddressControl GatewayControl
-        {
-            get { return _gatewayControl; }
-        }
-
-        internal Label StatusLabel
-        {
-            get { return _statusLabel; }
         }
 
         /// <summary>
@@ -87,11 +38,11 @@ namespace SpinnakerNET.GUI.Forms
             }
 
             INodeMap tlNodeMap = camera.GetTLDeviceNodeMap();
-            _addressControl.IPAddressInString = ReadAddress(tlNodeMap, "GevDeviceIPAddress");
-            _subnetMaskControl.IPAddressInString = ReadAddress(tlNodeMap, "GevDeviceSubnetMask");
-            _gatewayControl.IPAddressInString = ReadAddress(tlNodeMap, "GevDeviceGateway");
-            _statusLabel.Text = string.Empty;
-            _applyButton.Enabled = true;
+            AddressControl.IPAddressInString = ReadAddress(tlNodeMap, "GevDeviceIPAddress");
+            SubnetMaskControl.IPAddressInString = ReadAddress(tlNodeMap, "GevDeviceSubnetMask");
+            GatewayControl.IPAddressInString = ReadAddress(tlNodeMap, "GevDeviceGateway");
+            StatusLabel.Text = string.Empty;
+            ApplyButton.Enabled = true;
         }
 
         /// <summary>
@@ -105,27 +56,18 @@ namespace SpinnakerNET.GUI.Forms
             }
             _camera = null;
             _initializedOnConnect = false;
-            _applyButton.Enabled = false;
+            ApplyButton.Enabled = false;
         }
 
         /// <summary>
-        /// Checks the entered configuration and, if it is valid, writes it to the camera's
-        /// persistent IP nodes. Otherwise the reason is shown and nothing is written.
+        /// Writes a valid entered configuration to the camera's persistent IP nodes.
         /// </summary>
-        internal void ApplyConfiguration()
+        internal override void ApplyConfiguration()
         {
             if (_camera == null) return;
 
-            string errors = string.Empty;
-            IPConfiguration config = IPAddressValidator.ValidateIPConfig(_addressControl.IPAddressInString,
-                                                                         _subnetMaskControl.IPAddressInString,
-                                                                         _gatewayControl.IPAddressInString,
-                                                                         ref errors);
-            if (errors.Length > 0)
-            {
-                _statusLabel.Text = errors;
-                return;
-            }
+            IPConfiguration config = ValidateEntry();
+            if (config == null) return;
 
             // The persistent IP settings live in the GenICam node map, which needs Init. A camera
             // that was already initialized is left as it was.
@@ -159,17 +101,17 @@ namespace SpinnakerNET.GUI.Forms
                 }
                 if (persistentIP != null && persistentIP.IsWritable)
                 {
-                    _statusLabel.Text = "Persistent IP configuration saved. It takes effect when the device restarts.";
+                    StatusLabel.Text = "Persistent IP configuration saved. It takes effect when the device restarts.";
                 }
                 else
                 {
-                    _statusLabel.Text = "The device's persistent IP address cannot be written.";
+                    StatusLabel.Text = "The device's persistent IP address cannot be written.";
                 }
             }
             catch (Exception ex)
             {
                 log.Error("Problem saving persistent IP configuration.", ex);
-                _statusLabel.Text = "Problem saving persistent IP configuration: " + ex.Message;
+                StatusLabel.Text = "Problem saving persistent IP configuration: " + ex.Message;
             }
             finally
             {
@@ -189,17 +131,6 @@ namespace SpinnakerNET.GUI.Forms
                 return UtilityClass.LongToIP(node.Value);
             }
             return "0.0.0.0";
-        }
-
-        private void AddRow(string text, IPAddressControl addressControl, int top)
-        {
-            Label label = new Label();
-            label.Text = text;
-            label.Location = new Point(10, top + 6);
-            label.Size = new Size(100, 20);
-            Controls.Add(label);
-            addressControl.Location = new Point(110, top);
-            Controls.Add(addressControl);
         }
     }
 }

@@ -14,68 +14,20 @@ namespace SpinnakerNET.GUI.Forms
     /// Shows a network adapter's IPv4 address, subnet mask and default gateway, and sets a
     /// checked static configuration on the adapter through WMI.
     /// </summary>
-    internal class NetworkInterfaceControl : UserControl
+    internal class NetworkInterfaceControl : IPConfigurationControl
     {
         private readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(NetworkInterfaceControl));
 
-        private readonly Label _adapterLabel;
-        private readonly IPAddressControl _addressControl;
-        private readonly IPAddressControl _subnetMaskControl;
-        private readonly IPAddressControl _gatewayControl;
-        private readonly Label _statusLabel;
-        private readonly Button _applyButton;
+        private readonly Label _adapterLabel = new Label();
 
         private NetworkInterface _adapter;
 
         public NetworkInterfaceControl()
+            : base(35)
         {
-            _adapterLabel = new Label();
-            _addressControl = new IPAddressControl();
-            _subnetMaskControl = new IPAddressControl();
-            _gatewayControl = new IPAddressControl();
-            _statusLabel = new Label();
-            _applyButton = new Button();
-
             _adapterLabel.Location = new Point(10, 10);
             _adapterLabel.Size = new Size(320, 20);
             Controls.Add(_adapterLabel);
-
-            AddRow("IP Address:", _addressControl, 35);
-            AddRow("Subnet Mask:", _subnetMaskControl, 70);
-            AddRow("Default Gateway:", _gatewayControl, 105);
-
-            _applyButton.Text = "Apply";
-            _applyButton.Location = new Point(250, 145);
-            _applyButton.Size = new Size(75, 23);
-            _applyButton.Enabled = false;
-            _applyButton.Click += (sender, e) => ApplyConfiguration();
-            Controls.Add(_applyButton);
-
-            _statusLabel.Location = new Point(10, 175);
-            _statusLabel.Size = new Size(320, 60);
-            Controls.Add(_statusLabel);
-
-            Size = new Size(340, 240);
-        }
-
-        internal IPAddressControl AddressControl
-        {
-            get { return _addressControl; }
-        }
-
-        internal IPAddressControl SubnetMaskControl
-        {
-            get { return _subnetMaskControl; }
-        }
-
-        internal IPAddressControl GatewayControl
-        {
-            get { return _gatewayControl; }
-        }
-
-        internal Label StatusLabel
-        {
-            get { return _statusLabel; }
         }
 
         /// <summary>
@@ -85,21 +37,21 @@ namespace SpinnakerNET.GUI.Forms
         public void SetAdapter(NetworkInterface adapter)
         {
             _adapter = adapter;
-            _addressControl.IPAddressInString = "0.0.0.0";
-            _subnetMaskControl.IPAddressInString = "0.0.0.0";
-            _gatewayControl.IPAddressInString = "0.0.0.0";
-            _statusLabel.Text = string.Empty;
+            AddressControl.IPAddressInString = "0.0.0.0";
+            SubnetMaskControl.IPAddressInString = "0.0.0.0";
+            GatewayControl.IPAddressInString = "0.0.0.0";
+            StatusLabel.Text = string.Empty;
 
             if (adapter == null)
             {
                 _adapterLabel.Text = "No network adapter found.";
-                _statusLabel.Text = "The adapter could not be identified on this machine.";
-                _applyButton.Enabled = false;
+                StatusLabel.Text = "The adapter could not be identified on this machine.";
+                ApplyButton.Enabled = false;
                 return;
             }
 
             _adapterLabel.Text = adapter.Description;
-            _applyButton.Enabled = true;
+            ApplyButton.Enabled = true;
             try
             {
                 IPInterfaceProperties properties = adapter.GetIPProperties();
@@ -107,51 +59,42 @@ namespace SpinnakerNET.GUI.Forms
                     .FirstOrDefault(a => a.Address.AddressFamily == AddressFamily.InterNetwork);
                 if (unicast != null)
                 {
-                    _addressControl.IPAddressInString = unicast.Address.ToString();
+                    AddressControl.IPAddressInString = unicast.Address.ToString();
                     if (unicast.IPv4Mask != null)
                     {
-                        _subnetMaskControl.IPAddressInString = unicast.IPv4Mask.ToString();
+                        SubnetMaskControl.IPAddressInString = unicast.IPv4Mask.ToString();
                     }
                 }
                 GatewayIPAddressInformation gateway = properties.GatewayAddresses
                     .FirstOrDefault(g => g.Address.AddressFamily == AddressFamily.InterNetwork);
                 if (gateway != null)
                 {
-                    _gatewayControl.IPAddressInString = gateway.Address.ToString();
+                    GatewayControl.IPAddressInString = gateway.Address.ToString();
                 }
             }
             catch (Exception ex)
             {
                 log.Error("Problem reading the network adapter's IP configuration.", ex);
-                _statusLabel.Text = "Problem reading the adapter's IP configuration: " + ex.Message;
+                StatusLabel.Text = "Problem reading the adapter's IP configuration: " + ex.Message;
             }
         }
 
         /// <summary>
-        /// Checks the entered configuration and, if it is valid, sets it as the adapter's static
-        /// IPv4 configuration. Otherwise the reason is shown and nothing is changed.
+        /// Sets a valid entered configuration as the adapter's static IPv4 configuration.
         /// </summary>
-        internal void ApplyConfiguration()
+        internal override void ApplyConfiguration()
         {
             if (_adapter == null) return;
 
-            string errors = string.Empty;
-            IPConfiguration config = IPAddressValidator.ValidateIPConfig(_addressControl.IPAddressInString,
-                                                                         _subnetMaskControl.IPAddressInString,
-                                                                         _gatewayControl.IPAddressInString,
-                                                                         ref errors);
-            if (errors.Length > 0)
-            {
-                _statusLabel.Text = errors;
-                return;
-            }
+            IPConfiguration config = ValidateEntry();
+            if (config == null) return;
 
             try
             {
                 ManagementObject adapterConfig = FindAdapterConfiguration();
                 if (adapterConfig == null)
                 {
-                    _statusLabel.Text = "The adapter's configuration was not found on this machine.";
+                    StatusLabel.Text = "The adapter's configuration was not found on this machine.";
                     return;
                 }
 
@@ -162,7 +105,7 @@ namespace SpinnakerNET.GUI.Forms
                 // 0 is success and 1 is success with a restart needed.
                 if (result > 1)
                 {
-                    _statusLabel.Text = string.Format("The adapter refused the IP address and subnet mask (error {0}).", result);
+                    StatusLabel.Text = string.Format("The adapter refused the IP address and subnet mask (error {0}).", result);
                     return;
                 }
 
@@ -175,16 +118,16 @@ namespace SpinnakerNET.GUI.Forms
                     result = (uint)adapterConfig.InvokeMethod("SetGateways", gatewayParams, null)["ReturnValue"];
                     if (result > 1)
                     {
-                        _statusLabel.Text = string.Format("The adapter refused the default gateway (error {0}).", result);
+                        StatusLabel.Text = string.Format("The adapter refused the default gateway (error {0}).", result);
                         return;
                     }
                 }
-                _statusLabel.Text = "Adapter IP configuration applied.";
+                StatusLabel.Text = "Adapter IP configuration applied.";
             }
             catch (Exception ex)
             {
                 log.Error("Problem applying the network adapter's IP configuration.", ex);
-                _statusLabel.Text = "Problem applying the adapter's IP configuration: " + ex.Message;
+                StatusLabel.Text = "Problem applying the adapter's IP configuration: " + ex.Message;
             }
         }
 
@@ -207,17 +150,6 @@ namespace SpinnakerNET.GUI.Forms
                 }
             }
             return null;
-        }
-
-        private void AddRow(string text, IPAddressControl addressControl, int top)
-        {
-            Label label = new Label();
-            label.Text = text;
-            label.Location = new Point(10, top + 6);
-            label.Size = new Size(100, 20);
-            Controls.Add(label);
-            addressControl.Location = new Point(110, top);
-            Controls.Add(addressControl);
         }
     }
 }

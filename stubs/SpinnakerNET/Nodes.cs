@@ -24,11 +24,6 @@ namespace SpinnakerNET.GenApi
         long Value { get; set; }
     }
 
-    public interface IFloat : INode
-    {
-        double Value { get; set; }
-    }
-
     public interface IBool : INode
     {
         bool Value { get; set; }
@@ -80,138 +75,67 @@ namespace SpinnakerNET.GenApi
         }
     }
 
-    public class Integer : Node, IInteger
+    /// <summary>A node holding one value that a caller gives it; setting it raises Updated.</summary>
+    public abstract class ValueNode<T> : Node
     {
-        private long _value;
+        private T _value;
 
+        protected ValueNode(string name, T value)
+            : base(name)
+        {
+            _value = value;
+        }
+
+        public T Value
+        {
+            get { return _value; }
+            set
+            {
+                _value = value;
+                RaiseUpdated();
+            }
+        }
+
+        public override string ToString()
+        {
+            return Convert.ToString(_value, CultureInfo.InvariantCulture) ?? string.Empty;
+        }
+    }
+
+    public class Integer : ValueNode<long>, IInteger
+    {
         public Integer(string name, long value)
-            : base(name)
+            : base(name, value)
         {
-            _value = value;
-        }
-
-        public long Value
-        {
-            get { return _value; }
-            set
-            {
-                _value = value;
-                RaiseUpdated();
-            }
-        }
-
-        public override string ToString()
-        {
-            return _value.ToString(CultureInfo.InvariantCulture);
         }
     }
 
-    public class FloatNode : Node, IFloat
+    public class BoolNode : ValueNode<bool>, IBool
     {
-        private double _value;
-
-        public FloatNode(string name, double value)
-            : base(name)
-        {
-            _value = value;
-        }
-
-        public double Value
-        {
-            get { return _value; }
-            set
-            {
-                _value = value;
-                RaiseUpdated();
-            }
-        }
-
-        public override string ToString()
-        {
-            return _value.ToString(CultureInfo.InvariantCulture);
-        }
-    }
-
-    public class BoolNode : Node, IBool
-    {
-        private bool _value;
-
         public BoolNode(string name, bool value)
-            : base(name)
+            : base(name, value)
         {
-            _value = value;
-        }
-
-        public bool Value
-        {
-            get { return _value; }
-            set
-            {
-                _value = value;
-                RaiseUpdated();
-            }
-        }
-
-        public override string ToString()
-        {
-            return _value.ToString();
         }
     }
 
-    public class StringNode : Node, IString
+    public class StringNode : ValueNode<string>, IString
     {
-        private string _value;
-
         public StringNode(string name, string value)
-            : base(name)
+            : base(name, value)
         {
-            _value = value;
-        }
-
-        public string Value
-        {
-            get { return _value; }
-            set
-            {
-                _value = value;
-                RaiseUpdated();
-            }
         }
 
         public static explicit operator string(StringNode node)
         {
             return node?.Value;
         }
-
-        public override string ToString()
-        {
-            return _value ?? string.Empty;
-        }
     }
 
-    public class StringReg : Node, IString
+    public class StringReg : StringNode
     {
-        private string _value;
-
         public StringReg(string name, string value)
-            : base(name)
+            : base(name, value)
         {
-            _value = value;
-        }
-
-        public string Value
-        {
-            get { return _value; }
-            set
-            {
-                _value = value;
-                RaiseUpdated();
-            }
-        }
-
-        public override string ToString()
-        {
-            return _value ?? string.Empty;
         }
     }
 
