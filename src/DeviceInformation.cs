@@ -31,15 +31,6 @@ namespace SpinnakerNET.GUI
             GevInterfaceMacAddress = ReadMacAddress(nodeMap, "GevInterfaceMACAddress");
             FilterDriverStatus = ReadFlag(nodeMap, "GevInterfaceFilterDriverStatus");
 
-            DeviceID = "";
-            DeviceModelName = "";
-            DeviceDisplayName = "";
-            DeviceFirmwareVersion = "";
-            DeviceTLType = "";
-            GevDeviceIPAddress = "";
-            GevDeviceSubnetMask = "";
-            GecDeviceMacAddress = "";
-            DeviceInstanceId = "";
             if (!hasDevices)
             {
                 return;
@@ -80,29 +71,29 @@ namespace SpinnakerNET.GUI
 
         public bool FilterDriverStatus { get; private set; }
 
-        public string DeviceID { get; private set; }
+        public string DeviceID { get; private set; } = "";
 
-        public string DeviceModelName { get; private set; }
+        public string DeviceModelName { get; private set; } = "";
 
-        public string DeviceDisplayName { get; private set; }
+        public string DeviceDisplayName { get; private set; } = "";
 
-        public string DeviceFirmwareVersion { get; private set; }
+        public string DeviceFirmwareVersion { get; private set; } = "";
 
         /// <summary>
         /// Transport type of the device, e.g. "GEV".
         /// </summary>
-        public string DeviceTLType { get; private set; }
+        public string DeviceTLType { get; private set; } = "";
 
-        public string GevDeviceIPAddress { get; private set; }
+        public string GevDeviceIPAddress { get; private set; } = "";
 
-        public string GevDeviceSubnetMask { get; private set; }
+        public string GevDeviceSubnetMask { get; private set; } = "";
 
-        public string GecDeviceMacAddress { get; private set; }
+        public string GecDeviceMacAddress { get; private set; } = "";
 
         /// <summary>
         /// Windows PnP instance id of the device, used by the driver switch.
         /// </summary>
-        public string DeviceInstanceId { get; private set; }
+        public string DeviceInstanceId { get; private set; } = "";
 
         private T GetReadableNode<T>(INodeMap nodeMap, string name) where T : class, INode
         {
