@@ -7,7 +7,6 @@ using Xunit;
 
 namespace SpinnakerNET.GUI.Tests
 {
-    [Collection("Shared state")]
     public class DriverControlTests
     {
         private const string ThirdPartyDevice = @"USB\VID_1E10&PID_4000\TEST3RD";

@@ -3,7 +3,6 @@ using Xunit;
 
 namespace SpinnakerNET.GUI.Tests
 {
-    [Collection("Shared state")]
     public class PersistentSettingsTests
     {
         [Fact]

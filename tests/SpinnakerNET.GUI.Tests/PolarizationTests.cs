@@ -8,7 +8,6 @@ using Xunit;
 
 namespace SpinnakerNET.GUI.Tests
 {
-    [Collection("Shared state")]
     public class PolarizationTests
     {
         // A 4×4 sensor of four 2×2 cells [90° 45° / 135° 0°]:

@@ -8,7 +8,6 @@ using Xunit;
 
 namespace SpinnakerNET.GUI.Tests
 {
-    [Collection("Shared state")]
     public class SelectionLogicTests
     {
         private static NodeMap GigEInterfaceMap()

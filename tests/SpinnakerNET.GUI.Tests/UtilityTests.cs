@@ -1,6 +1,9 @@
 using SpinnakerNET.GUI.WPFControls;
 using Xunit;
 
+// The stand-in system, the settings file and Mono's Windows Forms are shared by the whole run: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SpinnakerNET.GUI.Tests
 {
     public class UtilityTests
