@@ -25,7 +25,8 @@ namespace SpinnakerNET.GUI
         {
             get
             {
-                return _polarizationMethod;
+                // A camera without polarization shows its frames as they are, whatever method stays chosen.
+                return _polarizationSuport == PolarizationSupport.POLARSUPPORT_NOT_AVAILABLE ? PolarizationMethod.POLAR_OFF : _polarizationMethod;
             }
             set
             {

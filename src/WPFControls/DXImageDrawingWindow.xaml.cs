@@ -660,7 +660,7 @@ namespace SpinnakerNET.GUI.WPFControls
                     // Acquire polarized image from raw image
                     try
                     {
-                        switch (PolarHandle.PolarizationSupport == PolarizationSupport.POLARSUPPORT_NOT_AVAILABLE ? PolarizationMethod.POLAR_OFF : PolarHandle.PolarizationMethod)
+                        switch (PolarHandle.PolarizationMethod)
                         {
                             case PolarizationMethod.POLAR_DOLP:
                             case PolarizationMethod.POLAR_AOP:
@@ -1360,7 +1360,7 @@ namespace SpinnakerNET.GUI.WPFControls
 
             try
             {
-                switch (PolarHandle.PolarizationSupport == PolarizationSupport.POLARSUPPORT_NOT_AVAILABLE ? PolarizationMethod.POLAR_OFF : PolarHandle.PolarizationMethod)
+                switch (PolarHandle.PolarizationMethod)
                 {
                     case PolarizationMethod.POLAR_DOLP:
                     case PolarizationMethod.POLAR_AOP:
