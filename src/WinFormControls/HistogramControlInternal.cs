@@ -132,32 +132,10 @@ namespace SpinnakerNET.GUI.WinFormControls
             {
                 case PixelFormatEnums.Mono8:
                 case PixelFormatEnums.Raw8:
-                    {
-                        int[] bins = new int[BinCount];
-                        for (int y = 0; y < height; y++)
-                        {
-                            byte* row = data + (long)y * stride;
-                            for (int x = 0; x < width; x++)
-                            {
-                                bins[row[x]]++;
-                            }
-                        }
-                        return new[] { bins };
-                    }
+                    return new[] { ComputeMono(data, width, height, stride, 1) };
                 case PixelFormatEnums.Mono16:
-                    {
-                        // 16-bit little-endian values, binned by their high byte.
-                        int[] bins = new int[BinCount];
-                        for (int y = 0; y < height; y++)
-                        {
-                            byte* row = data + (long)y * stride;
-                            for (int x = 0; x < width; x++)
-                            {
-                                bins[row[2 * x + 1]]++;
-                            }
-                        }
-                        return new[] { bins };
-                    }
+                    // 16-bit little-endian values, binned by their high byte.
+                    return new[] { ComputeMono(data + 1, width, height, stride, 2) };
                 case PixelFormatEnums.BGR8:
                     return ComputeBgr(data, width, height, stride, 3);
                 case PixelFormatEnums.BGRa8:
@@ -165,6 +143,20 @@ namespace SpinnakerNET.GUI.WinFormControls
                 default:
                     return null;
             }
+        }
+
+        private static unsafe int[] ComputeMono(byte* data, int width, int height, int stride, int bytesPerPixel)
+        {
+            int[] bins = new int[BinCount];
+            for (int y = 0; y < height; y++)
+            {
+                byte* pixel = data + (long)y * stride;
+                for (int x = 0; x < width; x++, pixel += bytesPerPixel)
+                {
+                    bins[pixel[0]]++;
+                }
+            }
+            return bins;
         }
 
         private static unsafe int[][] ComputeBgr(byte* data, int width, int height, int stride, int bytesPerPixel)
