@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Controls;
+using SpinnakerNET.GenApi;
 
 namespace SpinnakerNET.GUI.WPFControls
 {
@@ -69,6 +70,11 @@ namespace SpinnakerNET.GUI.WPFControls
         public bool SelectDeviceBySerialNumber(string serial)
         {
             return _selectionControl.SelectDeviceBySerialNumber(serial);
+        }
+
+        public static long GetInterfaceLinkSpeedFromCamera(StringNode camSerialNum)
+        {
+            return CameraSelectionInternal.GetInterfaceLinkSpeedFromCamera(camSerialNum);
         }
 
         public void RegisterStartStopContextMenuEvent(CameraSelectionWindow.DeviceStartStopEventHandler handler)

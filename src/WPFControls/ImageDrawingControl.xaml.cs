@@ -70,6 +70,21 @@ namespace SpinnakerNET.GUI.WPFControls
             _drawingWindow.CleanUp();
         }
 
+        public void ToggleHistogramWindow()
+        {
+            _drawingWindow.ToggleHistogramWindow();
+        }
+
+        public void ToggleRecordingWindow()
+        {
+            _drawingWindow.ToggleRecordingWindow();
+        }
+
+        public void ToggleLoupeTool()
+        {
+            _drawingWindow.ToggleLoupeTool();
+        }
+
         /// <summary>
         /// True while the live display is running.
         /// </summary>
