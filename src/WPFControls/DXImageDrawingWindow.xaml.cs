@@ -1221,7 +1221,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 {
                     _camera.AcquisitionMode.Value = _tempAcquisitionNodeValue;
                 }
-                Notice(log, string.Format("{0}Snap operation finished. Set acquisition mode back to {1}.", _serialNumber, _tempAcquisitionNodeValue?.String));
+                Notice(log, string.Format("{0}Snap operation finished. Set acquisition mode back to {1}.", _serialNumber, _tempAcquisitionNodeValue != null ? _tempAcquisitionNodeValue.String : null));
             }
         }
 
@@ -1307,7 +1307,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 log.Error(string.Format("{0}Snap Operation: Problem setting AcquisitionMode to SingleFrame.", _serialNumber), ee);
             }
 
-            Notice(log, string.Format("{0}Snap operation started. Set acquisition mode to {1}.", _serialNumber, _camera.AcquisitionMode?.Value.String));
+            Notice(log, string.Format("{0}Snap operation started. Set acquisition mode to {1}.", _serialNumber, _camera.AcquisitionMode != null ? _camera.AcquisitionMode.Value.String : null));
             // Check if requested to cancel before committing operations:
             if (worker.CancellationPending)
             { return; }
@@ -3071,7 +3071,7 @@ namespace SpinnakerNET.GUI.WPFControls
             try
             {
                 // Ensure references are removed upon shutdown
-                _histogramControl?.Cleanup();
+                if (_histogramControl != null) { _histogramControl.Cleanup(); }
                 if (_histogramWindow != null) { _histogramWindow.Closing -= HistogramWindow_Closing; }
                 if (_recordingWindow != null) { _recordingWindow.Closing -= RecorderWindow_Closing; }
                 if (_fpsControl != null)

@@ -14,8 +14,8 @@ namespace SpinnakerNET.GUI.WPFControls
     public partial class HeatmapControl : Window, INotifyPropertyChanged
     {
         // Palette order: index 1 (blue) to index 7 (red) is the default gradient.
-        private static readonly string[] s_colorNames = { "Black", "Blue", "Cyan", "Green", "Yellow", "Orange", "Magenta", "Red", "White" };
-        private static readonly Color[] s_colors = { Colors.Black, Colors.Blue, Colors.Cyan, Colors.Green, Colors.Yellow, Colors.Orange, Colors.Magenta, Colors.Red, Colors.White };
+        private static readonly string[] _colorNames = { "Black", "Blue", "Cyan", "Green", "Yellow", "Orange", "Magenta", "Red", "White" };
+        private static readonly Color[] _colors = { Colors.Black, Colors.Blue, Colors.Cyan, Colors.Green, Colors.Yellow, Colors.Orange, Colors.Magenta, Colors.Red, Colors.White };
 
         private uint _lowerColor;
         private uint _upperColor;
@@ -34,11 +34,11 @@ namespace SpinnakerNET.GUI.WPFControls
             UpperROI = upperROI;
             PolarMethod = method;
 
-            m_cb_lowerColor.ItemsSource = s_colorNames;
-            m_cb_upperColor.ItemsSource = s_colorNames;
+            m_cb_lowerColor.ItemsSource = _colorNames;
+            m_cb_upperColor.ItemsSource = _colorNames;
             // Out-of-palette indices show as no selection and leave the stored value unchanged.
-            m_cb_lowerColor.SelectedIndex = lowerColor < s_colors.Length ? (int)lowerColor : -1;
-            m_cb_upperColor.SelectedIndex = upperColor < s_colors.Length ? (int)upperColor : -1;
+            m_cb_lowerColor.SelectedIndex = lowerColor < _colors.Length ? (int)lowerColor : -1;
+            m_cb_upperColor.SelectedIndex = upperColor < _colors.Length ? (int)upperColor : -1;
             UpdateGradient();
         }
 
@@ -147,7 +147,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 return;
             }
 
-            m_rect_gradient.Fill = new LinearGradientBrush(s_colors[m_cb_lowerColor.SelectedIndex], s_colors[m_cb_upperColor.SelectedIndex], 0.0);
+            m_rect_gradient.Fill = new LinearGradientBrush(_colors[m_cb_lowerColor.SelectedIndex], _colors[m_cb_upperColor.SelectedIndex], 0.0);
         }
 
         #region INotifyPropertyChanged members
