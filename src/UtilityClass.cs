@@ -75,7 +75,7 @@ namespace SpinnakerNET.GUI
         public static string BinaryToIntegerString(String input)
         {
             // Throws on digits other than 0 and 1; "101" gives "5".
-            return string.Format("{0}", Convert.ToInt32(input, 2));
+            return string.Format("{0}", Convert.ToInt64(input, 2));
         }
 
         /// <summary>

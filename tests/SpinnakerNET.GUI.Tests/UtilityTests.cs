@@ -15,6 +15,7 @@ namespace SpinnakerNET.GUI.Tests
             Assert.Equal(0xC0A80101, UtilityClass.IP2Long("192.168.1.1"));
             Assert.Equal("255.255.255.255", UtilityClass.LongToIPV4String(0xFFFFFFFF));
             Assert.Equal("4294967295", UtilityClass.IPV4ToLongString("255.255.255.255"));
+            Assert.Equal("3232235777", UtilityClass.BinaryToIntegerString(UtilityClass.IntegerToBinaryString(0xC0A80101)));
         }
 
         [Fact]
