@@ -437,8 +437,9 @@ namespace SpinnakerNET.GUI.WPFControls
         }
 
         /// <summary>
-        /// Only the managed path does work. It disposes every camera object and the system once,
-        /// and the flag blocks repeat calls.
+        /// Only the managed path does work. It stops the polling timer, unregisters the interface
+        /// events and disposes every camera object and the system once, and the flag blocks repeat
+        /// calls.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -446,6 +447,11 @@ namespace SpinnakerNET.GUI.WPFControls
             {
                 if (disposing)
                 {
+                    _timer.Stop();
+                    foreach (IManagedInterface iface in _system.GetInterfaces())
+                    {
+                        iface.UnregisterEvent(_eventListener);
+                    }
                     Dispatcher_ShutdownStarted(this, null);
                 }
                 m_isDisposed = true;
@@ -995,6 +1001,11 @@ namespace SpinnakerNET.GUI.WPFControls
         void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             System.Windows.Input.Mouse.OverrideCursor = null;
+            // A failed scan is shown as "0 device detected" with its refresh link.
+            if (e.Error != null)
+            {
+                log.Error("Device discovery failed.", e.Error);
+            }
 
             // Adapters with no children get a placeholder row. Its CameraObject is null, so it is
             // left out of the camera count below and hidden from camera commands.
@@ -1011,7 +1022,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 }
             }
 
-            if (_camerasDetected || _displayAllAdapters)
+            if (e.Error == null && (_camerasDetected || _displayAllAdapters))
             {
                 _message.ContextMenu.Visibility = Visibility.Collapsed;
 
@@ -1119,8 +1130,8 @@ namespace SpinnakerNET.GUI.WPFControls
                 }
             }
 
-            Notice(log, String.Format("Discovered {0} interface{2} and {1} compatible device{3}.", _interfaceList.Count, cameraCount,
-                                _interfaceList.Count != 1 ? "s" : "",
+            Notice(log, String.Format("Discovered {0} interface{2} and {1} compatible device{3}.", _interfaceCount, cameraCount,
+                                _interfaceCount != 1 ? "s" : "",
                                 cameraCount != 1 ? "s" : ""));
 
             // Cleared last, so the streaming poll resumes only once the new list is complete.
@@ -1617,6 +1628,8 @@ namespace SpinnakerNET.GUI.WPFControls
                 // Clear out everything and try again.
                 adapters.Clear();
                 _cameraList.Clear();
+                _rootSystem.Items.Clear();
+                totalNumberOfIncompatibleDevices = 0;
             }
             while (_searchForCameraUponRefresh == true);
             // Report progress
@@ -2606,12 +2619,14 @@ namespace SpinnakerNET.GUI.WPFControls
                 else
                 {
                     progressMessage[0] = "AutoForceIP unavailable for the system";
+                    e.Result = progressMessage[0];
                     return;
                 }
             }
             catch (Exception ex)
             {
                 log.Error(ex.Message);
+                e.Result = ex.Message;
             }
         }
 
@@ -2682,6 +2697,7 @@ namespace SpinnakerNET.GUI.WPFControls
                     else
                     {
                         progressMessage[0] = "AutoForceIP unavailable for this interface";
+                        e.Result = progressMessage[0];
                         return;
                     }
                 }
@@ -2706,6 +2722,7 @@ namespace SpinnakerNET.GUI.WPFControls
                     else
                     {
                         progressMessage[0] = "ForceIP unavailable for this camera";
+                        e.Result = progressMessage[0];
                         return;
                     }
                 }
@@ -2720,6 +2737,7 @@ namespace SpinnakerNET.GUI.WPFControls
             {
                 problemMessage = exception.Message;
                 log.Error(exception);
+                e.Result = problemMessage;
             }
         }
 
@@ -2727,6 +2745,11 @@ namespace SpinnakerNET.GUI.WPFControls
         {
             this.IsEnabled = true;
             RefreshCameraList();
+            // The workers leave a message as the result only when Force IP failed.
+            if (e.Result != null)
+            {
+                MessageBox.Show((string)e.Result, "Force IP", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         void forceIPWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
