@@ -823,6 +823,7 @@ namespace SpinnakerNET.GUI.WPFControls
                         // here. The finally block still releases the mutex.
                         if (!_keepAlive)
                         {
+                            newImage.Dispose();
                             return;
                         }
 
@@ -1908,6 +1909,7 @@ namespace SpinnakerNET.GUI.WPFControls
                                 {
                                     string runtimeMsg = "Non mono / raw images cannot be saved as PGM.\nPlease use Mono8 or Mono16 format.";
                                     System.Windows.Forms.MessageBox.Show(runtimeMsg, "Invalid file format", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                                    imageToSave.Dispose();
                                     return;
                                 }
 
@@ -1935,6 +1937,7 @@ namespace SpinnakerNET.GUI.WPFControls
                         default:
                             {
                                 System.Windows.Forms.MessageBox.Show("Unknown file format specified.", "Invalid file format", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+                                imageToSave.Dispose();
                                 return;
                             }
                     }
@@ -2111,6 +2114,7 @@ namespace SpinnakerNET.GUI.WPFControls
                     _currentRawImage = null;
                     _currentRawImage = new ManagedImage();
                     _currentRawImage.DeepCopy(preservedCopy);
+                    preservedCopy.Dispose();
                 }
                 else
                 {
@@ -2345,13 +2349,13 @@ namespace SpinnakerNET.GUI.WPFControls
                                                     // Get current pixel value
                                                     int pixelPosImage = (int)Math.Floor(currentCoordinates.Y) * (int)_currentConvertedImage.Stride + (int)Math.Floor(currentCoordinates.X) * ((int)_currentConvertedImage.BitsPerPixel / 8);
 
-                                                    // A position past the buffer end is pulled back near
-                                                    // the end, so the three-byte read stays inside the
-                                                    // data.
+                                                    // A position past the buffer end is pulled back to
+                                                    // the last pixel, so the three-byte read stays inside
+                                                    // the data.
                                                     if (pixelPosImage >= (int)_currentConvertedImage.DataSize)
                                                     {
                                                         // Strangely sometimes the cursor goes beyond this
-                                                        pixelPosImage = (int)_currentConvertedImage.DataSize - 2;
+                                                        pixelPosImage = (int)_currentConvertedImage.DataSize - ((int)_currentConvertedImage.BitsPerPixel / 8);
                                                     }
 
                                                     byte pR = _currentConvertedImage.NativeData[pixelPosImage + 2];
@@ -2500,6 +2504,9 @@ namespace SpinnakerNET.GUI.WPFControls
             imagegrid.Children.Add(_inferenceTextLabel);
         }
 
+        [System.Runtime.InteropServices.DllImport("gdi32.dll")]
+        private static extern bool DeleteObject(IntPtr hObject);
+
         // This method is for converting the logo to BitMapSource type
         private void LoadLogo()
         {
@@ -2512,6 +2519,8 @@ namespace SpinnakerNET.GUI.WPFControls
             }
             finally
             {
+                // The bitmap source holds its own copy, so the GDI bitmap is freed here.
+                DeleteObject(logoPtr);
                 // Trigger GC to make finilzations sooner
                 System.GC.Collect();
             }

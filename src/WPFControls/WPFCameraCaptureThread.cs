@@ -81,8 +81,8 @@ namespace SpinnakerNET.GUI.WPFControls
         }
 
         /// <summary>
-        /// Only the Dispose() path releases the buffered image and wakes the drawing window. The
-        /// finalizer just marks the object disposed.
+        /// Only the Dispose() path releases the buffered image and the mutex and wakes the drawing
+        /// window. The finalizer just marks the object disposed.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -98,6 +98,7 @@ namespace SpinnakerNET.GUI.WPFControls
                     _rawImageBackBuffer.Dispose();
                     _rawImageBackBuffer = null;
                 }
+                _rawImageMutex.Close();
                 // Signal DXImageDrawingWindow that this thread will no longer generate new image to display
                 if (_drawingWindow != null)
                 {
@@ -265,8 +266,8 @@ namespace SpinnakerNET.GUI.WPFControls
                     {
                         _imageInfo.FrameId = rawImage.FrameID;
                         _imageInfo.Timestamp = rawImage.TimeStamp;
-                        _rawImageChunkData = rawImage.ChunkData;
                     }
+                    _rawImageChunkData = rawImage.ChunkData;
                     _grabbedImages++;
 
                     // Example: previous 41, current 45 gives a difference of 4, logged as 3
@@ -326,6 +327,7 @@ namespace SpinnakerNET.GUI.WPFControls
                                 _rawImageBackBuffer = null;
                             }
                             _rawImageBackBuffer = rawImage;
+                            rawImage = null;
                             _drawingWindow.SetRawImageReadyEvent();
                         }
                         finally
@@ -336,6 +338,8 @@ namespace SpinnakerNET.GUI.WPFControls
                 }
                 catch (SpinnakerException ex)
                 {
+                    // A frame that was not handed to the back buffer is released here.
+                    if (rawImage != null) { rawImage.Dispose(); }
                     if (_runStatus)
                     {
                         // A timeout is routine and retried. An IO error ends the thread but leaves
@@ -360,6 +364,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 }
                 catch (Exception ex)
                 {
+                    if (rawImage != null) { rawImage.Dispose(); }
                     if (_runStatus)
                     {
                         log.Error($"{ex.Message}");
