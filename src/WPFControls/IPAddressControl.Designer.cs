@@ -138,10 +138,10 @@ namespace SpinnakerNET.GUI.WPFControls
             InitializeComponent();
 
             // trim whitespaces at beginning & end
-            this.txtIP1.Text.Trim();
-            this.txtIP2.Text.Trim();
-            this.txtIP3.Text.Trim();
-            this.txtIP4.Text.Trim();
+            this.txtIP1.Text = this.txtIP1.Text.Trim();
+            this.txtIP2.Text = this.txtIP2.Text.Trim();
+            this.txtIP3.Text = this.txtIP3.Text.Trim();
+            this.txtIP4.Text = this.txtIP4.Text.Trim();
         }
 
         /// <summary>
@@ -238,7 +238,7 @@ namespace SpinnakerNET.GUI.WPFControls
                         break;
                     }
                     if (this.txtIP1.Text.Length > 3)
-                        this.txtIP1.Text.Remove(3);
+                        this.txtIP1.Text = this.txtIP1.Text.Remove(3);
                     if (this.txtIP1.Text.Length > 0 && temp >= 0)
                     {
                         if (temp > 255)
@@ -263,7 +263,7 @@ namespace SpinnakerNET.GUI.WPFControls
                         break;
                     }
                     if (this.txtIP2.Text.Length > 3)
-                        this.txtIP2.Text.Remove(3);
+                        this.txtIP2.Text = this.txtIP2.Text.Remove(3);
                     if (this.txtIP2.Text.Length > 0 && temp >= 0)
                     {
                         if (temp > 255)
@@ -288,7 +288,7 @@ namespace SpinnakerNET.GUI.WPFControls
                         break;
                     }
                     if (this.txtIP3.Text.Length > 3)
-                        this.txtIP3.Text.Remove(3);
+                        this.txtIP3.Text = this.txtIP3.Text.Remove(3);
                     if (this.txtIP3.Text.Length > 0 && temp >= 0)
                     {
                         if (temp > 255)
@@ -313,7 +313,7 @@ namespace SpinnakerNET.GUI.WPFControls
                         break;
                     }
                     if (this.txtIP4.Text.Length > 3)
-                        this.txtIP4.Text.Remove(3);
+                        this.txtIP4.Text = this.txtIP4.Text.Remove(3);
                     if (this.txtIP4.Text.Length > 0 && temp >= 0)
                     {
                         if (temp > 255)

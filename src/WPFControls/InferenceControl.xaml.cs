@@ -162,7 +162,8 @@ namespace SpinnakerNET.GUI.WPFControls
 
         private void btn_Browse_Click(object sender, RoutedEventArgs e)
         {
-            _openInferenceLabelDialog.ShowDialog();
+            // A cancelled dialog keeps the current path.
+            if (_openInferenceLabelDialog.ShowDialog() != true) return;
             InferenceLabelFilePath = _openInferenceLabelDialog.FileName;
             // Setting the text fires TextChanged, which assigns the same path again and changes
             // nothing more.
