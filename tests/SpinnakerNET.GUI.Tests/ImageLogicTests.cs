@@ -26,7 +26,8 @@ namespace SpinnakerNET.GUI.Tests
                 calculator.UpdateFrameRate();
             }
 
-            Assert.True(calculator.GetElapsedTimeInMilliseconds() >= before + 30);
+            // Mono's sleep counts whole milliseconds, so each of the three may end up to 1 ms early.
+            Assert.True(calculator.GetElapsedTimeInMilliseconds() >= before + 27);
             Assert.InRange(calculator.GetFrameRate(), 6.0, 120.0);
         }
 
