@@ -894,23 +894,23 @@ namespace SpinnakerNET.GUI.WPFControls
             // Drop any signal left over from before this run so the first pass waits for a real
             // frame.
             _imageReadyEvent.Reset();
-            double recentFrameRate = _displayedFrameRate.GetElapsedTimeInMilliseconds();
+            double lastDrawTime = _displayedFrameRate.GetElapsedTimeInMilliseconds();
             while (_keepAlive && !((BackgroundWorker)sender).CancellationPending)
             {
                 // Control drawing FPS while not having impact on underlying buffer FPS
                 if (_limitDisplayedFPS)
                 {
                     // Has enough milliseconds elapsed for throttling the update?
-                    if (_displayedFrameRate.GetElapsedTimeInMilliseconds() - recentFrameRate < _desiredFPSInterval)
+                    if (_displayedFrameRate.GetElapsedTimeInMilliseconds() - lastDrawTime < _desiredFPSInterval)
                     {
                         // Delay shorter than elapsed time, delay w.r.t. ms to match framerate.
-                        double delayTime = _desiredFPSInterval + recentFrameRate - _displayedFrameRate.GetElapsedTimeInMilliseconds();
+                        double delayTime = _desiredFPSInterval + lastDrawTime - _displayedFrameRate.GetElapsedTimeInMilliseconds();
                         System.Threading.Thread.Sleep((int)delayTime);
                     }
                     _imageReadyEvent.WaitOne();   // Keeps the worker from flooding              
                     // The reference time is taken after the wait, so the interval is measured
                     // between actual draws.
-                    recentFrameRate = _displayedFrameRate.GetElapsedTimeInMilliseconds();
+                    lastDrawTime = _displayedFrameRate.GetElapsedTimeInMilliseconds();
                 }
                 else
                 {
@@ -929,9 +929,9 @@ namespace SpinnakerNET.GUI.WPFControls
                     try
                     {
                         var cursorPosition = CursorPosition;
-                        ColorProcessingAlgorithm ppcs = ManagedImage.GetDefaultColorProcessing();
+                        ColorProcessingAlgorithm defaultColorProcessing = ManagedImage.GetDefaultColorProcessing();
 
-                        if (ppcs != ColorProcessingAlgorithm.NO_COLOR_PROCESSING)
+                        if (defaultColorProcessing != ColorProcessingAlgorithm.NO_COLOR_PROCESSING)
                         {
                             // The bounds are strict, so column 0 and row 0 report N/A as well as
                             // positions past the edge. The check keeps pixelPos inside the buffer.
@@ -2125,9 +2125,9 @@ namespace SpinnakerNET.GUI.WPFControls
                     }
                 }
             }
-            catch (Exception vv)
+            catch (Exception ex)
             {
-                log.Error(string.Format("Problem creating converted image in StopCapture(). {0}", vv.Message));
+                log.Error(string.Format("Problem creating converted image in StopCapture(). {0}", ex.Message));
             }
             finally { _currentRawImageMutex.ReleaseMutex(); }
             #endregion
@@ -2318,22 +2318,22 @@ namespace SpinnakerNET.GUI.WPFControls
                                         {
                                             // Even though image source has been set to _logo, we still have the image stored.
 
-                                            ColorProcessingAlgorithm ppcs = ManagedImage.GetDefaultColorProcessing();
-                                            if (ppcs == ColorProcessingAlgorithm.NO_COLOR_PROCESSING)
+                                            ColorProcessingAlgorithm defaultColorProcessing = ManagedImage.GetDefaultColorProcessing();
+                                            if (defaultColorProcessing == ColorProcessingAlgorithm.NO_COLOR_PROCESSING)
                                             {
                                                 if (_currentRawImage != null && !_currentRawImage.IsIncomplete)
                                                 {
                                                     // Get current pixel value
-                                                    uint _somePPb = _currentRawImage.BitsPerPixel / 8;
+                                                    uint bytesPerPixel = _currentRawImage.BitsPerPixel / 8;
 
-                                                    int pixelPos = (int)Math.Floor(currentCoordinates.Y) * (int)_currentRawImage.Stride + (int)Math.Floor(currentCoordinates.X) * (int)_somePPb;
+                                                    int pixelPos = (int)Math.Floor(currentCoordinates.Y) * (int)_currentRawImage.Stride + (int)Math.Floor(currentCoordinates.X) * (int)bytesPerPixel;
 
-                                                    byte[] arrToUse = new byte[4];
-                                                    for (int i = 0; i < _somePPb; i++)
+                                                    byte[] pixelBytes = new byte[4];
+                                                    for (int i = 0; i < bytesPerPixel; i++)
                                                     {
-                                                        arrToUse[i] = _currentRawImage.NativeData[pixelPos + i];
+                                                        pixelBytes[i] = _currentRawImage.NativeData[pixelPos + i];
                                                     }
-                                                    int intValue = BitConverter.ToInt32(arrToUse, 0);
+                                                    int intValue = BitConverter.ToInt32(pixelBytes, 0);
                                                     pixelValue = string.Format("({1}: {0})", intValue, _currentRawImage.PixelFormatName);
                                                 }
                                                 else
@@ -2891,10 +2891,10 @@ namespace SpinnakerNET.GUI.WPFControls
             {
                 // Fit uses the viewport, which excludes the scrollbars, so the fitted image needs
                 // no scrolling.
-                var scalex = scrollviewer.ViewportWidth / viewbox.ActualWidth;
+                var scaleX = scrollviewer.ViewportWidth / viewbox.ActualWidth;
                 var scaleY = scrollviewer.ViewportHeight / viewbox.ActualHeight;
 
-                ApplyScaleFactor(scalex, scaleY);
+                ApplyScaleFactor(scaleX, scaleY);
             }
             catch (Exception)
             {
