@@ -385,7 +385,7 @@ namespace SpinnakerNET.GUI.WPFControls
             }
         }
 
-        public bool HoldImageEnable { get { return (bool)m_dp_contextmenu_hold.IsChecked; } set { m_dp_contextmenu_hold.IsChecked = value; } }
+        public bool HoldImageEnable { get { return m_dp_contextmenu_hold.IsChecked; } set { m_dp_contextmenu_hold.IsChecked = value; } }
 
         public bool DisplayIncomplete
         {
@@ -3297,7 +3297,7 @@ namespace SpinnakerNET.GUI.WPFControls
             if ((_camera != null) && NotShowingLogo())
             {
                 _zoomStretchToFit = false;
-                SetStretchToFit((bool)m_dp_contextmenu_stretch.IsChecked);
+                SetStretchToFit(m_dp_contextmenu_stretch.IsChecked);
             }
         }
 
@@ -3305,7 +3305,7 @@ namespace SpinnakerNET.GUI.WPFControls
         {
             if ((_camera != null) && NotShowingLogo())
             {
-                SetStretchToFit((bool)m_dp_contextmenu_stretch.IsChecked);
+                SetStretchToFit(m_dp_contextmenu_stretch.IsChecked);
             }
         }
 
@@ -3314,7 +3314,7 @@ namespace SpinnakerNET.GUI.WPFControls
         {
             if (_camera != null)
             {
-                EnableDrawImage((bool)m_dp_contextmenu_draw.IsChecked);
+                EnableDrawImage(m_dp_contextmenu_draw.IsChecked);
             }
         }
 
@@ -3322,7 +3322,7 @@ namespace SpinnakerNET.GUI.WPFControls
         {
             if (_camera != null)
             {
-                EnableDrawImage((bool)m_dp_contextmenu_draw.IsChecked);
+                EnableDrawImage(m_dp_contextmenu_draw.IsChecked);
             }
         }
 
@@ -3331,7 +3331,7 @@ namespace SpinnakerNET.GUI.WPFControls
         {
             if ((_camera != null) && NotShowingLogo())
             {
-                SetDrawCrosshair((bool)m_dp_contextmenu_crosshair.IsChecked);
+                SetDrawCrosshair(m_dp_contextmenu_crosshair.IsChecked);
             }
         }
 
@@ -3339,7 +3339,7 @@ namespace SpinnakerNET.GUI.WPFControls
         {
             if ((_camera != null) && NotShowingLogo())
             {
-                SetDrawCrosshair((bool)m_dp_contextmenu_crosshair.IsChecked);
+                SetDrawCrosshair(m_dp_contextmenu_crosshair.IsChecked);
             }
         }
 
