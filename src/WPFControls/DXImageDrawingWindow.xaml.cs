@@ -640,7 +640,6 @@ namespace SpinnakerNET.GUI.WPFControls
         {
             // A signal left from the previous run would wake this loop before the capture thread exists.
             _rawImageReadyEvent.Reset();
-            double recentFrameRate = _processedFrameRate.GetElapsedTimeInMilliseconds();
             while (_keepAlive && !((BackgroundWorker)sender).CancellationPending)
             {
                 // Blocks until the capture thread signals a raw image. A null image, for example
@@ -3153,8 +3152,7 @@ namespace SpinnakerNET.GUI.WPFControls
                     return;
                 }
 
-                EnumValue currentEntry = enumeration.Value;
-                string pixelFormat = currentEntry.String;
+                string pixelFormat = enumeration.Value.String;
                 // Bayer detection feeds the display scaling choice. The callback below keeps it
                 // current when the pixel format changes later.
                 BayerFormat = pixelFormat.Contains("Bayer");
