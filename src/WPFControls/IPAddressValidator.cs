@@ -74,35 +74,35 @@ namespace SpinnakerNET.GUI.WPFControls
             byte[] netmaskBytes = tempSubnet.GetAddressBytes();
             uint tempNetmask = (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(tempSubnet.GetAddressBytes(), 0));
             uint msk = 0x01;
-            uint networkBits = 0;
+            uint hostBits = 0;
             int bits = 32;
             // this first loop initializes the mask and calculates the bit at which it starts
             while ((tempNetmask & msk) == 0)
             {
                 msk = msk << 1;
-                networkBits++;
+                hostBits++;
                 if (--bits == 0)
                 {
                     errors = "Invalid subnet mask entered. Missing network portion of mask.\n";
                     return ipConfig;
                 }
             }
-            uint identifierBits = 0;
+            uint networkBits = 0;
             // this second loop counts the number of 1 bits in subnet mask
             while ((tempNetmask & msk) != 0)
             {
                 msk = msk << 1;
-                identifierBits++;
+                networkBits++;
                 if (--bits == 0)
                     break;
             }
             // error checking for proper subnet mask
-            if (networkBits == 0)
+            if (hostBits == 0)
             {
                 errors = "Invalid subnet mask entered. Host field missing in subnet mask.\n";
                 return ipConfig;
             }
-            if(identifierBits == 0)
+            if(networkBits == 0)
             {
                 errors = "Invalid subnet mask entered. Network field missing in subnet mask.\n";
                 return ipConfig;
