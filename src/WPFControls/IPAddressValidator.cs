@@ -114,17 +114,17 @@ namespace SpinnakerNET.GUI.WPFControls
                 errors = "Invalid subnet mask entered. Network field cannot contain zeros.\n";
                 return ipConfig;
             }
-            // Now we can calculate our broadcast address
+            // Now we can calculate the host part of the IP address
             uint netmaskFlip = (uint)~IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(tempSubnet.GetAddressBytes(), 0));
-            uint broadcast = netmaskFlip & (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(tempIP.GetAddressBytes(), 0));
+            uint ipHostPart = netmaskFlip & (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(tempIP.GetAddressBytes(), 0));
             // A host part of 0 is the network address, and a host part of all ones is the subnet
             // broadcast.
-            if (broadcast == 0)
+            if (ipHostPart == 0)
             {
                 errors = "Invalid IP address entered. Host portion cannot be zero.\n";
                 return ipConfig;
             }
-            else if (broadcast == netmaskFlip)
+            else if (ipHostPart == netmaskFlip)
             {
                 errors = "Invalid IP address entered. Cannot use broadcast address for device.\n";
                 return ipConfig;
@@ -134,28 +134,28 @@ namespace SpinnakerNET.GUI.WPFControls
             {
                 // Both are masked down to their network part. They must match for the gateway to
                 // be on the device's subnet.
-                uint ipValidTest = (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(tempIP.GetAddressBytes(), 0)) & tempNetmask;
-                uint gatewayTest = (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(tempGateway.GetAddressBytes(), 0)) & tempNetmask;
+                uint ipNetworkPart = (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(tempIP.GetAddressBytes(), 0)) & tempNetmask;
+                uint gatewayNetworkPart = (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(tempGateway.GetAddressBytes(), 0)) & tempNetmask;
                 
-                if (ipValidTest != gatewayTest)
+                if (ipNetworkPart != gatewayNetworkPart)
                 {
                     errors = "Invalid default gateway address entered. Specified gateway is on a different subnet.\n";
                     return ipConfig;
                 }
                 // now check to see if the gateway is sitting on a properly set up subnet
-                uint gatewayNetFlip = netmaskFlip & (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(tempGateway.GetAddressBytes(), 0));
+                uint gatewayHostPart = netmaskFlip & (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(tempGateway.GetAddressBytes(), 0));
 
-                if (gatewayNetFlip == 0)
+                if (gatewayHostPart == 0)
                 {
                     errors = "Invalid default gateway address entered. Host portion cannot be zero.\n";
                     return ipConfig;
                 }
-                else if (gatewayNetFlip == netmaskFlip)
+                else if (gatewayHostPart == netmaskFlip)
                 {
                     errors = "Invalid default gateway address entered. Cannot use broadcast address for gateway.\n";
                     return ipConfig;
                 }
-                else if (gatewayNetFlip == broadcast)
+                else if (gatewayHostPart == ipHostPart)
                 {
                     errors = "Invalid default gateway address entered. The default gateway address is the same as the IP address.\n";
                     return ipConfig;
