@@ -20,14 +20,14 @@ namespace SpinnakerNET.GUI.WPFControls
         public static IPConfiguration ValidateIPConfig(string ipAddress, string netMask, string gateway, ref string errors)
         {
             byte[] bytes = new byte[4];
-            System.Net.IPAddress cameraAddress = new System.Net.IPAddress(bytes);
+            System.Net.IPAddress zeroAddress = new System.Net.IPAddress(bytes);
 
             IPConfiguration ipConfig = new IPConfiguration();
             System.Text.StringBuilder issueBuilder = new System.Text.StringBuilder();
 
             //check to see if the IP value entered by user is correct.
             System.Net.IPAddress tempIP = new System.Net.IPAddress(bytes);
-            if (ipAddress == null || ipAddress.Equals(cameraAddress.ToString()))
+            if (ipAddress == null || ipAddress.Equals(zeroAddress.ToString()))
             {
                 issueBuilder.Append("Invalid IP address entered. Please enter a valid IPv4 address.\n");
             }
@@ -130,7 +130,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 return ipConfig;
             }
             // check gateway and see if it lives in the same subnet range as the IP address of device
-            if (gateway != null && !gateway.Equals(cameraAddress.ToString()))
+            if (gateway != null && !gateway.Equals(zeroAddress.ToString()))
             {
                 // Both are masked down to their network part. They must match for the gateway to
                 // be on the device's subnet.
