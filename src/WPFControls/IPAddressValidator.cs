@@ -71,7 +71,6 @@ namespace SpinnakerNET.GUI.WPFControls
             }
             // okay, now if we get to this spot we can be sure that our input data are valid octets
             // this next bit figures out how many network bits are in our subnet mask and saves this value
-            byte[] netmaskBytes = tempSubnet.GetAddressBytes();
             uint tempNetmask = (uint)IPAddress.NetworkToHostOrder((int)BitConverter.ToUInt32(tempSubnet.GetAddressBytes(), 0));
             uint msk = 0x01;
             uint hostBits = 0;
