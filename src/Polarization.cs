@@ -9,7 +9,7 @@ namespace SpinnakerNET.GUI
     internal class Polarization
     {
         private PolarizationMethod _polarizationMethod = PolarizationMethod.POLAR_OFF;
-        private PolarizationSupport _polarizationSuport = PolarizationSupport.POLARSUPPORT_NOT_AVAILABLE;
+        private PolarizationSupport _polarizationSupport = PolarizationSupport.POLARSUPPORT_NOT_AVAILABLE;
         private bool _isColorPolar = false;
         private IManagedImage _polarizedImage;
 
@@ -26,7 +26,7 @@ namespace SpinnakerNET.GUI
             get
             {
                 // A camera without polarization shows its frames as they are, whatever method stays chosen.
-                return _polarizationSuport == PolarizationSupport.POLARSUPPORT_NOT_AVAILABLE ? PolarizationMethod.POLAR_OFF : _polarizationMethod;
+                return _polarizationSupport == PolarizationSupport.POLARSUPPORT_NOT_AVAILABLE ? PolarizationMethod.POLAR_OFF : _polarizationMethod;
             }
             set
             {
@@ -38,11 +38,11 @@ namespace SpinnakerNET.GUI
         {
             get
             {
-                return _polarizationSuport;
+                return _polarizationSupport;
             }
             set
             {
-                _polarizationSuport = value;
+                _polarizationSupport = value;
                 // Only POLARSUPPORT_COLOR counts as color. IsColorPolar has no setter, so it
                 // always follows this value.
                 _isColorPolar = (value == PolarizationSupport.POLARSUPPORT_COLOR);
