@@ -249,8 +249,8 @@ namespace SpinnakerNET.GUI
         {
             uint height = (uint)sourceImage.Height;
             uint width = (uint)sourceImage.Width;
-            uint heightFull = height / 2;
-            uint widthFull = width / 2;
+            uint halfHeight = height / 2;
+            uint halfWidth = width / 2;
             uint sampleStride = width;
 
             if (_polarizedImage != null)
@@ -264,7 +264,7 @@ namespace SpinnakerNET.GUI
             _polarizedImage.ResetImage((width / 2), (height / 2), sourceImage.OffsetX, sourceImage.OffsetY, _isColorPolar ? PixelFormatEnums.BayerRG8 : PixelFormatEnums.Mono8);
 
             byte* sourceData = (byte*)sourceImage.NativeData;
-            byte* fullData = (byte*)_polarizedImage.NativeData;
+            byte* glareData = (byte*)_polarizedImage.NativeData;
 
             // These are the offsets in the first cell: top-left, top-right, bottom-left,
             // bottom-right. For width 8 they are 0, 1, 8 and 9.
@@ -276,9 +276,9 @@ namespace SpinnakerNET.GUI
             uint indexOut = 0;
 
             byte minIntensity = 0;
-            for (uint row = 0; row < heightFull; row++)
+            for (uint row = 0; row < halfHeight; row++)
             {
-                for (uint col = 0; col < widthFull; col++)
+                for (uint col = 0; col < halfWidth; col++)
                 {
                     // Only the minimum of the four samples survives, so a reflection that is
                     // bright at some angles only is dropped.
@@ -286,7 +286,7 @@ namespace SpinnakerNET.GUI
                     minIntensity = sourceData[indexPol135] < minIntensity ? sourceData[indexPol135] : minIntensity;
                     minIntensity = sourceData[indexPolRef] < minIntensity ? sourceData[indexPolRef] : minIntensity;
 
-                    fullData[indexOut] = minIntensity;
+                    glareData[indexOut] = minIntensity;
 
                     indexPol90 += 2;
                     indexPol45 += 2;
@@ -294,7 +294,7 @@ namespace SpinnakerNET.GUI
                     indexPolRef += 2;
                     indexOut += 1;
                 }
-                // A row of cells advances each cursor by 2 × widthFull, which is one source row
+                // A row of cells advances each cursor by 2 × halfWidth, which is one source row
                 // when the width is even; width % 2 skips an odd last column. Adding the stride
                 // skips the cell's second row. An odd last column or row is never read.
                 indexPol90 += sampleStride + width % 2;
@@ -313,8 +313,8 @@ namespace SpinnakerNET.GUI
         {
             uint height = (uint)sourceImage.Height;
             uint width = (uint)sourceImage.Width;
-            uint heightFull = height / 2;
-            uint widthFull = width / 2;
+            uint halfHeight = height / 2;
+            uint halfWidth = width / 2;
             uint sampleStride = width;
 
             if (_polarizedImage != null)
@@ -335,13 +335,13 @@ namespace SpinnakerNET.GUI
 
             uint indexOutPol90 = 0;
             // For width 8 and height 4 the quadrants start at 0, 4, 16 and 20.
-            uint indexOutPol45 = widthFull;
-            uint indexOutPol135 = sampleStride * heightFull;
+            uint indexOutPol45 = halfWidth;
+            uint indexOutPol135 = sampleStride * halfHeight;
             uint indexOutPolRef = indexOutPol45 + indexOutPol135;
 
-            for (uint row = 0; row < heightFull; row++)
+            for (uint row = 0; row < halfHeight; row++)
             {
-                for (uint col = 0; col < widthFull; col++)
+                for (uint col = 0; col < halfWidth; col++)
                 {
                     quadData[indexOutPol90] = sourceData[indexPol90];
                     quadData[indexOutPol45] = sourceData[indexPol45];
@@ -359,12 +359,12 @@ namespace SpinnakerNET.GUI
                     indexOutPolRef += 1;
                 }
 
-                // Each quadrant row is widthFull wide, so this skips the neighbouring quadrant's
+                // Each quadrant row is halfWidth wide, so this skips the neighbouring quadrant's
                 // half of the output row (and an odd width's unused last column).
-                indexOutPol90 += widthFull + width % 2; //Start of next row
-                indexOutPol45 += widthFull + width % 2;
-                indexOutPol135 += widthFull + width % 2;
-                indexOutPolRef += widthFull + width % 2;
+                indexOutPol90 += halfWidth + width % 2; //Start of next row
+                indexOutPol45 += halfWidth + width % 2;
+                indexOutPol135 += halfWidth + width % 2;
+                indexOutPolRef += halfWidth + width % 2;
                 // This skips the cell's second source row, the same skip as in the glare
                 // reduction.
                 indexPol90 += sampleStride + width % 2;
