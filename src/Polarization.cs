@@ -198,7 +198,7 @@ namespace SpinnakerNET.GUI
         {
             // Stride is bytes per row, so each block copies a whole component row whatever the
             // bytes per sample.
-            uint width = stokesS0.Stride;
+            uint stride = stokesS0.Stride;
             uint height = stokesS0.Height;
 
             if (_polarizedImage != null)
@@ -211,13 +211,13 @@ namespace SpinnakerNET.GUI
             // in the pixel format of S0.
             _polarizedImage.ResetImage(stokesS0.Width * 3, height, sourceImage.OffsetX, sourceImage.OffsetY, stokesS0.PixelFormat);
 
-            uint sampleStride = 2 * width;
+            uint sampleStride = 2 * stride;
             uint indexSample = 0; //First sample is at location 0
-            uint indexRGB = 0;
+            uint indexS0 = 0;
             // These are the starts of the second and third blocks of row 0. For a stride of 4, S0
             // fills bytes 0-3, S1 bytes 4-7 and S2 bytes 8-11, and row 1 starts at 12.
-            uint redOffset = width;
-            uint blueOffset = 2 * width;
+            uint indexS1 = stride;
+            uint indexS2 = 2 * stride;
 
             byte* polarizedData = (byte*)_polarizedImage.NativeData;
             byte* s0 = (byte*)stokesS0.NativeData;
@@ -226,18 +226,18 @@ namespace SpinnakerNET.GUI
 
             for (uint row = 0; row < height; row++)
             {
-                for (uint col = 0; col < width; col++, indexSample++)
+                for (uint col = 0; col < stride; col++, indexSample++)
                 {
-                    polarizedData[indexRGB++] = s0[indexSample];
-                    polarizedData[redOffset++] = s1[indexSample];
-                    polarizedData[blueOffset++] = s2[indexSample];
+                    polarizedData[indexS0++] = s0[indexSample];
+                    polarizedData[indexS1++] = s1[indexSample];
+                    polarizedData[indexS2++] = s2[indexSample];
                 }
                 // Each cursor has just passed one block, so adding two blocks skips the other
                 // components' parts of the row. This assumes an output row is exactly 3 × Stride
                 // bytes.
-                indexRGB += sampleStride;
-                redOffset += sampleStride;
-                blueOffset += sampleStride;
+                indexS0 += sampleStride;
+                indexS1 += sampleStride;
+                indexS2 += sampleStride;
             }
         }
 
