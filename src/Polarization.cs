@@ -219,10 +219,10 @@ namespace SpinnakerNET.GUI
             uint indexS1 = stride;
             uint indexS2 = 2 * stride;
 
-            byte* polarizedData = (byte*)_polarizedImage.NativeData;
-            byte* s0 = (byte*)stokesS0.NativeData;
-            byte* s1 = (byte*)stokesS1.NativeData;
-            byte* s2 = (byte*)stokesS2.NativeData;
+            byte* polarizedData = _polarizedImage.NativeData;
+            byte* s0 = stokesS0.NativeData;
+            byte* s1 = stokesS1.NativeData;
+            byte* s2 = stokesS2.NativeData;
 
             for (uint row = 0; row < height; row++)
             {
@@ -247,8 +247,8 @@ namespace SpinnakerNET.GUI
         /// </summary>
         private unsafe void ComputeGlareReducedImage(IManagedImage sourceImage)
         {
-            uint height = (uint)sourceImage.Height;
-            uint width = (uint)sourceImage.Width;
+            uint height = sourceImage.Height;
+            uint width = sourceImage.Width;
             uint halfHeight = height / 2;
             uint halfWidth = width / 2;
             uint sampleStride = width;
@@ -263,8 +263,8 @@ namespace SpinnakerNET.GUI
             // Bayer mosaic; Mono8 otherwise.
             _polarizedImage.ResetImage((width / 2), (height / 2), sourceImage.OffsetX, sourceImage.OffsetY, _isColorPolar ? PixelFormatEnums.BayerRG8 : PixelFormatEnums.Mono8);
 
-            byte* sourceData = (byte*)sourceImage.NativeData;
-            byte* glareData = (byte*)_polarizedImage.NativeData;
+            byte* sourceData = sourceImage.NativeData;
+            byte* glareData = _polarizedImage.NativeData;
 
             // These are the offsets in the first cell: top-left, top-right, bottom-left,
             // bottom-right. For width 8 they are 0, 1, 8 and 9.
@@ -311,8 +311,8 @@ namespace SpinnakerNET.GUI
         /// </summary>
         private unsafe void ComputePolarizationQuadrants(IManagedImage sourceImage)
         {
-            uint height = (uint)sourceImage.Height;
-            uint width = (uint)sourceImage.Width;
+            uint height = sourceImage.Height;
+            uint width = sourceImage.Width;
             uint halfHeight = height / 2;
             uint halfWidth = width / 2;
             uint sampleStride = width;
@@ -325,8 +325,8 @@ namespace SpinnakerNET.GUI
             _polarizedImage = new ManagedImage();
             _polarizedImage.ResetImage(width, height, sourceImage.OffsetX, sourceImage.OffsetY, _isColorPolar ? PixelFormatEnums.BayerRG8 : PixelFormatEnums.Mono8);
 
-            byte* sourceData = (byte*)sourceImage.NativeData;
-            byte* quadData = (byte*)_polarizedImage.NativeData;
+            byte* sourceData = sourceImage.NativeData;
+            byte* quadData = _polarizedImage.NativeData;
 
             uint indexPol90 = 0;
             uint indexPol45 = 1;
