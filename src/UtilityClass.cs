@@ -61,8 +61,7 @@ namespace SpinnakerNET.GUI
         /// </summary>
         public static string MacAddressToLongString(String macaddress)
         {
-            var hex = macaddress.Replace(":", "");
-            return hex;
+            return macaddress.Replace(":", "");
         }
 
         #region Network
