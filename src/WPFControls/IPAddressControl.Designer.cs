@@ -168,8 +168,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 // Upon initialization the IPAddress class in the network space 
                 // is assigned to the control, break it apart into 4 byte addresses
                 // then put it the four text boxes
-                System.Net.IPAddress tempIP = value;
-                byte[] ipAddressInBytes = tempIP.GetAddressBytes();
+                byte[] ipAddressInBytes = value.GetAddressBytes();
                 // now assign each element read in the array to the corresponding fields
                 this.txtIP1.Text = ipAddressInBytes[0].ToString();
                 this.txtIP2.Text = ipAddressInBytes[1].ToString();
@@ -191,10 +190,9 @@ namespace SpinnakerNET.GUI.WPFControls
             set
             {
                 // when this field is set with a string, assign the four octets to each text box
-                string tempIP = value;
                 try
                 {
-                    string[] fullIP = tempIP.Split('.');
+                    string[] fullIP = value.Split('.');
                     this.txtIP1.Text = fullIP[0];
                     this.txtIP2.Text = fullIP[1];
                     this.txtIP3.Text = fullIP[2];
