@@ -22,13 +22,13 @@ namespace SpinnakerNET.GUI.WPFControls
 
         #region Component Designer generated code
 
-        private byte ip1 = (byte)0;
+        private byte ip1 = 0;
 
-        private byte ip2 = (byte)0;
+        private byte ip2 = 0;
 
-        private byte ip3 = (byte)0;
+        private byte ip3 = 0;
 
-        private byte ip4 = (byte)0;
+        private byte ip4 = 0;
 
         /// <summary>
         /// Required method for Designer support - do not modify
