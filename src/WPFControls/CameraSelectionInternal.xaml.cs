@@ -1290,11 +1290,11 @@ namespace SpinnakerNET.GUI.WPFControls
 
                     _camerasDetected = true;
 
-                    // Retrieve TL device nodemap
-                    INodeMap nodeMapTLDevice = iface.GetTLNodeMap();
+                    // Retrieve TL interface nodemap
+                    INodeMap interfaceNodeMap = iface.GetTLNodeMap();
 
                     // Retrieve device information from node map
-                    DeviceInformation ifaceDeviceInfo = new DeviceInformation(nodeMapTLDevice, managedCameras.Count > 0);
+                    DeviceInformation ifaceDeviceInfo = new DeviceInformation(interfaceNodeMap, managedCameras.Count > 0);
                     // TryEnter with a 30 ms timeout means the timing line can be dropped silently.
                     // Discovery never blocks waiting for the profiling buffer.
                     if (Monitor.TryEnter(timeProfilingResult, 30))
@@ -1324,8 +1324,8 @@ namespace SpinnakerNET.GUI.WPFControls
                     // check any incompatible device
                     try
                     {
-                        Integer incompatibleDeviceCountNode = nodeMapTLDevice.GetNode<Integer>("IncompatibleDeviceCount");
-                        Integer incompatibleDeviceSelectorNode = nodeMapTLDevice.GetNode<Integer>("IncompatibleDeviceSelector");
+                        Integer incompatibleDeviceCountNode = interfaceNodeMap.GetNode<Integer>("IncompatibleDeviceCount");
+                        Integer incompatibleDeviceSelectorNode = interfaceNodeMap.GetNode<Integer>("IncompatibleDeviceSelector");
                         //If node is available and we can read it, then cache the value.
                         if (incompatibleDeviceCountNode.IsAvailable && incompatibleDeviceCountNode.IsReadable
                             && incompatibleDeviceSelectorNode.IsAvailable && incompatibleDeviceSelectorNode.IsWritable)
@@ -1338,10 +1338,10 @@ namespace SpinnakerNET.GUI.WPFControls
                                 try
                                 {
                                     incompatibleDeviceSelectorNode.Value = index;
-                                    StringReg incompatibleDeviceIdNode = nodeMapTLDevice.GetNode<StringReg>("IncompatibleDeviceID");
-                                    StringReg incompatibleDeviceModelNameNode = nodeMapTLDevice.GetNode<StringReg>("IncompatibleDeviceModelName");
+                                    StringReg incompatibleDeviceIdNode = interfaceNodeMap.GetNode<StringReg>("IncompatibleDeviceID");
+                                    StringReg incompatibleDeviceModelNameNode = interfaceNodeMap.GetNode<StringReg>("IncompatibleDeviceModelName");
                                     DeviceRecord incompatibleDevice = new DeviceRecord(incompatibleDeviceModelNameNode.Value, incompatibleDeviceIdNode.Value, "", false, adapterRecord);
-                                    incompatibleDevice.TLNodeMap = nodeMapTLDevice;
+                                    incompatibleDevice.TLNodeMap = interfaceNodeMap;
                                     incompatibleDevice.CameraObject = null;
                                     incompatibleDevice.IsGigE = adapterRecord.IsGigE;
                                     incompatibleDevice.IsUSB = adapterRecord.IsUSB;
@@ -1351,7 +1351,7 @@ namespace SpinnakerNET.GUI.WPFControls
                                         if (incompatibleDevice.IsGigE)
                                         {
                                             incompatibleDevice.IsGigECamera = true;
-                                            IInteger ip = nodeMapTLDevice.GetNode<IInteger>("IncompatibleGevDeviceIPAddress");
+                                            IInteger ip = interfaceNodeMap.GetNode<IInteger>("IncompatibleGevDeviceIPAddress");
                                             if (ip != null && ip.IsReadable)
                                             {
                                                 // The node holds the IPv4 address as an integer with
@@ -1374,7 +1374,7 @@ namespace SpinnakerNET.GUI.WPFControls
                                             {
                                                 incompatibleDevice.IPAddress = "N/A";
                                             }
-                                            IInteger sub = nodeMapTLDevice.GetNode<IInteger>("IncompatibleGevDeviceSubnetMask");
+                                            IInteger sub = interfaceNodeMap.GetNode<IInteger>("IncompatibleGevDeviceSubnetMask");
                                             if (sub != null && sub.IsReadable)
                                             {
                                                 if (BitConverter.IsLittleEndian)
@@ -1388,7 +1388,7 @@ namespace SpinnakerNET.GUI.WPFControls
                                                     incompatibleDevice.SubnetMask = new IPAddress(BitConverter.GetBytes(sub.Value)).ToString();
                                                 }
                                             }
-                                            IInteger mac = nodeMapTLDevice.GetNode<IInteger>("IncompatibleGevDeviceMACAddress");
+                                            IInteger mac = interfaceNodeMap.GetNode<IInteger>("IncompatibleGevDeviceMACAddress");
                                             if (mac != null && mac.IsReadable)
                                             {
                                                 incompatibleDevice.MacAddress = UtilityClass.LongToMacAddressString(mac.Value);
@@ -1528,7 +1528,7 @@ namespace SpinnakerNET.GUI.WPFControls
                                     }
 
                                     // some cameras may not have the link speed property
-                                    IInteger receiveLinkSpeed = nodeMapTLDevice.GetNode<IInteger>("GevInterfaceReceiveLinkSpeed");
+                                    IInteger receiveLinkSpeed = interfaceNodeMap.GetNode<IInteger>("GevInterfaceReceiveLinkSpeed");
                                     if (receiveLinkSpeed != null && receiveLinkSpeed.IsReadable)
                                     {
                                         device.InterfaceReceiveLinkSpeed = receiveLinkSpeed.Value;
