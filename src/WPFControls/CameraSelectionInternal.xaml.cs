@@ -1218,11 +1218,11 @@ namespace SpinnakerNET.GUI.WPFControls
             // tree and the "0 device detected" text.
             _camerasDetected = false; // reset this upfront
             timeProfilingResult.Clear();
-            DateTime x = DateTime.Now;
+            DateTime getInterfacesStartTime = DateTime.Now;
 
             // Retrieve list of all cameras that are connected
             _interfaceList = managedSystem.GetInterfaces();
-            TimeSpan elapsedTime = (DateTime.Now - x);
+            TimeSpan elapsedTime = (DateTime.Now - getInterfacesStartTime);
             _interfaceCount = _interfaceList.Count;
             _rootAdapter = new DeviceRecord("System", "", "", true, null);
             _rootAdapter.IsAdapter = true;
