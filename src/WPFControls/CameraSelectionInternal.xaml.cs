@@ -2055,15 +2055,15 @@ namespace SpinnakerNET.GUI.WPFControls
             {
                 UpdateTooltips();
 
-                Grid messageTextBlock = e.OriginalSource as Grid;
+                Grid sourceGrid = e.OriginalSource as Grid;
 
-                if (messageTextBlock != null)
+                if (sourceGrid != null)
                 {
                     try
                     {
-                        ContextMenu messageTextChildContextMenu = (ContextMenu)TryFindResource("gridContextMenu");
-                        messageTextChildContextMenu.DataContext = this;
-                        messageTextChildContextMenu.IsOpen = true;
+                        ContextMenu gridContextMenu = (ContextMenu)TryFindResource("gridContextMenu");
+                        gridContextMenu.DataContext = this;
+                        gridContextMenu.IsOpen = true;
                     }
                     catch (Exception ex)
                     {
