@@ -2337,23 +2337,23 @@ namespace SpinnakerNET.GUI.WPFControls
                 return;
             }
             if (record == null || !record.IsUSBCamera) return;
-            DeviceDriverControl _devDriverControl = this._devDriverControl; // a refresh during the dialog replaces the field
+            DeviceDriverControl driverControl = this._devDriverControl; // a refresh during the dialog replaces the field
 
             // After clicking refresh, but before initializing, these items are undefined because PopulateControls is where this is done, and it only
             // gets called when this function is called. This makes us always fail setting the proper device element object.
-            if (!_devDriverControl.UIReady)
+            if (!driverControl.UIReady)
             {
-                _devDriverControl.PopulateControls(); // will this become slow when populating at every refresh? maybe not.
+                driverControl.PopulateControls(); // will this become slow when populating at every refresh? maybe not.
             }
 
             if (record.DeviceElementObject != null)
             {
-                _devDriverControl.SetDeviceElement(record.DeviceElementObject);
+                driverControl.SetDeviceElement(record.DeviceElementObject);
             }
             else
             {
                 DeviceInformation info = new DeviceInformation(record.CameraObject.GetTLDeviceNodeMap());
-                _devDriverControl.SetDeviceElement(info.DeviceInstanceId);
+                driverControl.SetDeviceElement(info.DeviceInstanceId);
             }
 
             if (OnDeviceDriverSwitchStarting != null)
@@ -2363,10 +2363,10 @@ namespace SpinnakerNET.GUI.WPFControls
                 args.IsFinished = false;
                 args.ErrorMessage = "";
                 args.Camera = record.CameraObject;
-                args.DriverName = _devDriverControl.GetDeviceElement().driver.Name;
-                args.DriverProvider = _devDriverControl.GetDeviceElement().driver.Provider;
-                args.DriverVersion = _devDriverControl.GetDeviceElement().driver.Version;
-                args.DriverDate = _devDriverControl.GetDeviceElement().driver.Date;
+                args.DriverName = driverControl.GetDeviceElement().driver.Name;
+                args.DriverProvider = driverControl.GetDeviceElement().driver.Provider;
+                args.DriverVersion = driverControl.GetDeviceElement().driver.Version;
+                args.DriverDate = driverControl.GetDeviceElement().driver.Date;
                 OnDeviceDriverSwitchStarting(this, args);
 
                 // A host handler gets the chance to release the camera. If the camera is still
@@ -2398,7 +2398,7 @@ namespace SpinnakerNET.GUI.WPFControls
             DockPanel driverDocker = new DockPanel();
             System.Windows.Forms.Integration.WindowsFormsHost wfhHost = new System.Windows.Forms.Integration.WindowsFormsHost();
 
-            wfhHost.Child = _devDriverControl;
+            wfhHost.Child = driverControl;
             driverDocker.LastChildFill = true;
             driverDocker.Children.Add(wfhHost);
 
@@ -2410,7 +2410,7 @@ namespace SpinnakerNET.GUI.WPFControls
             Point topLeft = this.PointToScreen(new Point(0, 0));
             driverDialog.Left = topLeft.X + (this.ActualWidth / 3);
             driverDialog.Top = topLeft.Y - driverDialog.ActualHeight;
-            _devDriverControl.ParentWindow = driverDialog;
+            driverControl.ParentWindow = driverDialog;
             try
             {
                 this.IsEnabled = false;
@@ -2430,10 +2430,10 @@ namespace SpinnakerNET.GUI.WPFControls
                     args.IsFinished = true;
                     args.ErrorMessage = "";
                     args.Camera = record.CameraObject;
-                    args.DriverName = _devDriverControl.GetDeviceElement().driver.Name;
-                    args.DriverProvider = _devDriverControl.GetDeviceElement().driver.Provider;
-                    args.DriverVersion = _devDriverControl.GetDeviceElement().driver.Version;
-                    args.DriverDate = _devDriverControl.GetDeviceElement().driver.Date;
+                    args.DriverName = driverControl.GetDeviceElement().driver.Name;
+                    args.DriverProvider = driverControl.GetDeviceElement().driver.Provider;
+                    args.DriverVersion = driverControl.GetDeviceElement().driver.Version;
+                    args.DriverDate = driverControl.GetDeviceElement().driver.Date;
                     OnDeviceDriverSwitchFinished(this, args);
                 }
             }
