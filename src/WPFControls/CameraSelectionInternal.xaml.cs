@@ -2633,24 +2633,24 @@ namespace SpinnakerNET.GUI.WPFControls
         private void forceIPWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             BackgroundWorker worker = sender as BackgroundWorker;
-            DeviceRecord adapterRecord = e.Argument as DeviceRecord;
+            DeviceRecord targetRecord = e.Argument as DeviceRecord;
             string[] progressMessage = new string[2];
             progressMessage[0] = String.Empty;
             progressMessage[1] = String.Empty;
             // The argument can be an adapter record, which runs AutoForceIP on the whole
             // interface, or a camera record, which runs GevDeviceForceIP. The branch is chosen by
             // whether AdapterInterface is set.
-            if (adapterRecord == null) return;
+            if (targetRecord == null) return;
 
             string problemMessage = "Problem encountered while forcing IP";
 
             String interfaceName = "";
             try
             {
-                DeviceInformation adapterRecordDeviceInfo = new DeviceInformation(adapterRecord.AdapterInterface.GetTLNodeMap());
-                if (adapterRecordDeviceInfo != null)
+                DeviceInformation interfaceInfo = new DeviceInformation(targetRecord.AdapterInterface.GetTLNodeMap());
+                if (interfaceInfo != null)
                 {
-                    interfaceName = adapterRecordDeviceInfo.InterfaceDisplayName;
+                    interfaceName = interfaceInfo.InterfaceDisplayName;
                 }
             }
             catch (Exception ex)
@@ -2661,10 +2661,10 @@ namespace SpinnakerNET.GUI.WPFControls
             String deviceID = "";
             try
             {
-                DeviceInformation adapterRecordDeviceInfo = new DeviceInformation(adapterRecord.CameraObject.GetTLDeviceNodeMap());
-                if (adapterRecordDeviceInfo != null)
+                DeviceInformation cameraInfo = new DeviceInformation(targetRecord.CameraObject.GetTLDeviceNodeMap());
+                if (cameraInfo != null)
                 {
-                    deviceID = adapterRecordDeviceInfo.DeviceID;
+                    deviceID = cameraInfo.DeviceID;
                 }
             }
             catch (Exception ex)
@@ -2676,10 +2676,10 @@ namespace SpinnakerNET.GUI.WPFControls
             
             try
             {
-                if (adapterRecord.AdapterInterface != null)
+                if (targetRecord.AdapterInterface != null)
                 {
                     // Retrieve TL device nodemap
-                    INodeMap nodeMap = adapterRecord.AdapterInterface.GetTLNodeMap();
+                    INodeMap nodeMap = targetRecord.AdapterInterface.GetTLNodeMap();
 
                     progressMessage[0] = string.Format("Accessing NodeMap...");
                     progressMessage[1] = string.Format("Performing Auto Force IP for all cameras on {0}", interfaceName);
@@ -2701,10 +2701,10 @@ namespace SpinnakerNET.GUI.WPFControls
                         return;
                     }
                 }
-                else if (adapterRecord.CameraObject != null)
+                else if (targetRecord.CameraObject != null)
                 {
                     // Retrieve Device nodemap
-                    INodeMap nodeMap = adapterRecord.CameraObject.GetTLDeviceNodeMap();
+                    INodeMap nodeMap = targetRecord.CameraObject.GetTLDeviceNodeMap();
 
                     progressMessage[0] = string.Format("Accessing Device NodeMap...");
                     progressMessage[1] = string.Format("Performing Force IP for camera {0} on {1}", deviceID, interfaceName);
