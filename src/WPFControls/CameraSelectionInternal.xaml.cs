@@ -33,7 +33,7 @@ namespace SpinnakerNET.GUI.WPFControls
         /// <summary>
         /// USB vendor ID string.
         /// </summary>
-        private const string U3V_PID = "vid_1e10";
+        private const string U3V_VID = "vid_1e10";
 
         public event Action OnSettingsChanged;
         private readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(CameraSelectionControl));
