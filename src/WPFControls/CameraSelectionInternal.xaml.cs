@@ -405,7 +405,7 @@ namespace SpinnakerNET.GUI.WPFControls
 
                 // The disconnect handler runs at ApplicationIdle with a wait cursor, which is
                 // always reset in the finally block.
-                var dispatcher = this.Dispatcher.BeginInvoke(new Action(() =>
+                this.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         try
                         {
@@ -597,7 +597,7 @@ namespace SpinnakerNET.GUI.WPFControls
 
                             // Raised at ApplicationIdle so the tree finishes updating its
                             // selection before the handler runs.
-                            var dispatcher = this.Dispatcher.BeginInvoke(new Action(() =>
+                            this.Dispatcher.BeginInvoke(new Action(() =>
                                 {
                                     try
                                     {
@@ -904,7 +904,7 @@ namespace SpinnakerNET.GUI.WPFControls
         private void OnDeviceRemoval(ulong serialNumber)
         {
             log.Warn(String.Format("Device removal event received. [SN:{0}]", serialNumber.ToString()));
-            var dispatcher = this.Dispatcher.BeginInvoke(new Action(() =>
+            this.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     if (_currentSelectedItem != null && serialNumber.ToString() == _currentSelectedItem.Serial)
                     {
@@ -936,7 +936,7 @@ namespace SpinnakerNET.GUI.WPFControls
         {
             Notice(log, String.Format("Device arrival event received. [SN:{0}]", serialNumber.ToString()));
 
-            var dispatcher = this.Dispatcher.BeginInvoke(new Action(() =>
+            this.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     if (this != null && _updateInProgress == false && _worker != null)
                     {
@@ -1973,7 +1973,7 @@ namespace SpinnakerNET.GUI.WPFControls
                 args.Interface = toConfigSelectedItem.AdapterInterface;
                 args.Camera = toConfigSelectedItem.CameraObject;
 
-                var dispatcher = this.Dispatcher.BeginInvoke(new Action(() =>
+                this.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         try
                         {
@@ -3009,7 +3009,7 @@ namespace SpinnakerNET.GUI.WPFControls
 
         private void UpdateHelper_UpdatedCompleted(bool success, string serial, string result)
         {
-            var dispatcher = this.Dispatcher.BeginInvoke(new Action(() =>
+            this.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     this.IsEnabled = true;
                     _firmwareUpdateMessage = success ?
@@ -3044,7 +3044,7 @@ namespace SpinnakerNET.GUI.WPFControls
 
         private void UpdateHelper_ReceiveUpdatorMessage(string serial, string message)
         {
-            var dispatcher = this.Dispatcher.BeginInvoke(new Action(() =>
+            this.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     _circularProgressBar.BottomMessage = message;
                 }), DispatcherPriority.Normal);
@@ -3054,7 +3054,7 @@ namespace SpinnakerNET.GUI.WPFControls
         private void UpdateHelper_ProgressChanged(string serial, string action, int globalPercent,
                                                   int currentPercent)
         {
-            var dispatcher = this.Dispatcher.BeginInvoke(new Action(() =>
+            this.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     _circularProgressBar.Value = globalPercent;
                     _circularProgressBar.BottomMessage = action;
@@ -3404,7 +3404,7 @@ namespace SpinnakerNET.GUI.WPFControls
             {
                 try
                 {
-                    var dispatcher = this.Dispatcher.BeginInvoke(new Action(() =>
+                    this.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         // During an update, a resize nudges the value and re-sets the message so
                         // the progress circle redraws at the new size.
