@@ -694,7 +694,7 @@ namespace SpinnakerNET.GUI.WPFControls
             _helper.UpdatedCompleted += UpdateHelper_UpdatedCompleted;
             _colorDictionary = new Dictionary<DeviceRecord, string>();
 
-            this.Loaded += MainWindow_Loaded;
+            this.Loaded += UserControl_Loaded;
 
             NameScope.SetNameScope(this.DeviceTreeViewContextMenu, NameScope.GetNameScope(this));
 
@@ -743,7 +743,7 @@ namespace SpinnakerNET.GUI.WPFControls
             _skipNextSingleClick = false;
         }
 
-        void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
         }
 
