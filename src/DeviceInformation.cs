@@ -50,7 +50,7 @@ namespace SpinnakerNET.GUI
             DeviceTLType = ReadText(nodeMap, "DeviceType");
             GevDeviceIPAddress = ReadIPAddress(nodeMap, "GevDeviceIPAddress");
             GevDeviceSubnetMask = ReadIPAddress(nodeMap, "GevDeviceSubnetMask");
-            GecDeviceMacAddress = ReadMacAddress(nodeMap, "GevDeviceMACAddress");
+            GevDeviceMacAddress = ReadMacAddress(nodeMap, "GevDeviceMACAddress");
             DeviceInstanceId = ReadText(nodeMap, "DeviceInstanceId");
         }
 
@@ -88,7 +88,7 @@ namespace SpinnakerNET.GUI
 
         public string GevDeviceSubnetMask { get; private set; } = "";
 
-        public string GecDeviceMacAddress { get; private set; } = "";
+        public string GevDeviceMacAddress { get; private set; } = "";
 
         /// <summary>
         /// Windows PnP instance id of the device, used by the driver switch.

@@ -1492,7 +1492,7 @@ namespace SpinnakerNET.GUI.WPFControls
                                     device.IsGigECamera = true;
                                     device.IPAddress = cameraDeviceInfo.GevDeviceIPAddress;
                                     device.SubnetMask = cameraDeviceInfo.GevDeviceSubnetMask;
-                                    device.MacAddress = cameraDeviceInfo.GecDeviceMacAddress;
+                                    device.MacAddress = cameraDeviceInfo.GevDeviceMacAddress;
                                     device.IsFilterDriverEnabled = adapterRecord.IsFilterDriverEnabled;
                                     // Access mode is only taken as a subnet signal when the filter
                                     // driver is enabled. NoAccess or ReadOnly counts as a bad
